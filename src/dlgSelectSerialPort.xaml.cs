@@ -13,7 +13,7 @@ namespace StokesUI
     public partial class dlgSelectSerialPort : Window
     {
         PolSNAPDataConnection SerialCOM;
-        COMPortViewModel SettingsView;
+        ConfigurationWindowViewModel SettingsView;
         bool NeedToReopen = false;
 
         /// <summary>
@@ -26,7 +26,7 @@ namespace StokesUI
             SerialCOM.StopSamples();
 
             InitializeComponent();
-            SettingsView = new COMPortViewModel(SerialCOM);
+            SettingsView = new ConfigurationWindowViewModel(SerialCOM, SerialCOM.WavelengthCalibration);
             this.DataContext = SettingsView;
 
             string[] ports = getCOMlist();

@@ -678,7 +678,7 @@ namespace StokesUI.Calibration
             {
                 using (var reader = new System.IO.StreamReader(Filename))
                 {
-                    var config = new CsvHelper.Configuration.CsvConfiguration
+                    var config = new CsvHelper.Configuration.Configuration
                     {
                         HasHeaderRecord = false
                     };

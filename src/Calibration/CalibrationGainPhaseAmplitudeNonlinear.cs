@@ -749,7 +749,7 @@ namespace StokesUI.Calibration
                 using (StreamReader sr = new StreamReader(Filename))
                 {
 
-                    CsvHelper.Configuration.CsvConfiguration CSVConfig = new CsvHelper.Configuration.CsvConfiguration();
+                    CsvHelper.Configuration.Configuration CSVConfig = new CsvHelper.Configuration.Configuration();
                     CSVConfig.HasHeaderRecord = false;
                     CsvHelper.CsvReader CSVreader = new CsvReader(sr, CSVConfig);
 

@@ -756,7 +756,7 @@ namespace StokesUI.Calibration
                 using (System.IO.StreamReader Reader = new System.IO.StreamReader(Filename))
                 {
                     // The saved file has no header record
-                    CsvHelper.Configuration.CsvConfiguration config = new CsvHelper.Configuration.CsvConfiguration();
+                    CsvHelper.Configuration.Configuration config = new CsvHelper.Configuration.Configuration();
                     config.HasHeaderRecord = false;
                     CsvHelper.CsvReader csv = new CsvReader(Reader, config);
 

@@ -571,7 +571,7 @@ namespace StokesUI.Calibration
             {
                 using (StreamReader sr = new StreamReader(Filename))
                 {
-                    CsvHelper.Configuration.CsvConfiguration csvConfiguration = new CsvHelper.Configuration.CsvConfiguration();
+                    CsvHelper.Configuration.Configuration csvConfiguration = new CsvHelper.Configuration.Configuration();
                     csvConfiguration.HasHeaderRecord = false;
                     CsvReader csv = new CsvReader(sr, csvConfiguration);
                     List<GainPhaseDataSet> LoadFromFile = new List<GainPhaseDataSet>();

@@ -5,8 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
-using StokesUI.DataStorage;
-using StokesUI.DataPlotting;
 using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics;
 using StokesUI.Interface;
@@ -317,7 +315,7 @@ namespace StokesUI.Calibration
       {
         using (StreamReader Input = new StreamReader(Filename))
         {
-          var config = new CsvHelper.Configuration.CsvConfiguration();
+          var config = new CsvHelper.Configuration.Configuration();
           config.HasHeaderRecord = false;
           CsvReader CSV = new CsvReader(Input);
 
@@ -359,7 +357,7 @@ namespace StokesUI.Calibration
               OK = CSV.Read();
               if (OK)
               {
-                OK = !CSV.IsRecordEmpty();
+                OK = !CSV.Context.Record.All(string.IsNullOrEmpty);
                 if (OK)
                 {
                   var records = CSV.GetRecords(typeof(double)).Cast<double>().ToList();
@@ -369,7 +367,7 @@ namespace StokesUI.Calibration
               OK = CSV.Read();
               if (OK)
               {
-                OK = !CSV.IsRecordEmpty();
+                OK = !CSV.Context.Record.All(string.IsNullOrEmpty);
                 if (OK)
                 {
                   var records = CSV.GetRecords(typeof(double)).Cast<double>().ToList();

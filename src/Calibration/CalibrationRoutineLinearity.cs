@@ -5,8 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
-using StokesUI.DataStorage;
-using StokesUI.DataPlotting;
 using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics;
 using StokesUI.Interface;
@@ -496,7 +494,7 @@ namespace StokesUI.Calibration
       {
         using (StreamReader Input = new StreamReader(Filename))
         {
-          var config = new CsvHelper.Configuration.CsvConfiguration();
+          var config = new CsvHelper.Configuration.Configuration();
           config.HasHeaderRecord = false;
           CsvReader CSV = new CsvReader(Input);
 

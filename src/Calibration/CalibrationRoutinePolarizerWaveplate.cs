@@ -765,7 +765,7 @@ namespace StokesUI.Calibration
             {
                 using (StreamReader Reader = new StreamReader(Filename))
                 {
-                    CsvConfiguration Config = new CsvConfiguration();
+                    Configuration Config = new Configuration();
                     Config.HasHeaderRecord = false;
                     CsvReader Csv = new CsvReader(Reader);
                     List<FrequencyComponentVector> LoadedData = new List<FrequencyComponentVector>();

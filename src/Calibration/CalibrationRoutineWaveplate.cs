@@ -558,7 +558,7 @@ namespace StokesUI.Calibration
             {
                 using (var FileStream = new StreamReader(Filename))
                 {
-                    var csvConfig = new CsvHelper.Configuration.CsvConfiguration()
+                    var csvConfig = new CsvHelper.Configuration.Configuration()
                     {
                         HasHeaderRecord = false
                     };

@@ -170,7 +170,7 @@ namespace StokesUI.Interface
             Series.Add(lineSeries);
             Update();
         }
-        public void CreateHorizontal(string Key, int XPlot, int YPlot, double Level, double XStart, double XStop)
+        public void CreateHorizontal(string Key, int XPlot, int YPlot, double Level, double XStart = 0, double XStop = 1)
         {
             LineSeries lineSeries = CreateLineSeries(XAxisKeys[XPlot], YAxisKeys[YPlot], Key);
 
@@ -192,7 +192,7 @@ namespace StokesUI.Interface
             VerticalLineSeries[Key].Points.Add(new DataPoint(Level, YStop));
             Update();
         }
-        public void SetHorizontal(string Key, double Level, double XStart, double XStop)
+        public void SetHorizontal(string Key, double Level, double XStart = 0, double XStop = 1)
         {
             HorizontalLineSeries[Key].Points.Clear();
             HorizontalLineSeries[Key].Points.Add(new DataPoint(XStart, Level));

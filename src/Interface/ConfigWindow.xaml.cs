@@ -162,7 +162,7 @@ namespace StokesUI.Interface
             {
                 if (SettingsView.CalibrationList[i].Keep)
                 {
-                    ReturnTable.Add(SettingsView.CalibrationList[i]);
+                    ReturnTable.Add((WavelengthCalibration)SettingsView.CalibrationList[i]);
                 }
             }
 
@@ -365,7 +365,7 @@ namespace StokesUI.Interface
                 {
                     // Header handling is off because the first row is a label/value pair, not a
                     // header. The table header is the twelfth row and is skipped by hand.
-                    var config = new CsvConfiguration();
+                    var config = new Configuration();
                     config.HasHeaderRecord = false;
                     var csv = new CsvHelper.CsvReader(infile, config);
                     

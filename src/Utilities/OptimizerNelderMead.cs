@@ -41,7 +41,7 @@ namespace StokesUI.Utilities
         public MinimizerResults fmin(
             Func<Vector<double>, double> func,
             Vector<double> x0,
-            Vector<double> args,
+            Vector<double> args = null,
             double xtol = 1e-4,
             double ftol = 1e-4,
             int maxiter = 0,

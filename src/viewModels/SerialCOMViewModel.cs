@@ -1,5 +1,4 @@
 using StokesUI.DataConnection;
-using Microsoft.WindowsAPICodePack.Dialogs;
 using OxyPlot;
 using OxyPlot.Series;
 using System;
@@ -9,8 +8,6 @@ using System.Timers;
 using System.Windows;
 using System.Windows.Media;
 using StokesUI.Utilities;
-using StokesUI.MVVM_Commands;
-using StokesUI.ModelPOCO;
 
 namespace StokesUI.viewModels
 {

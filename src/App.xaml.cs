@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace StokesUI
+{
+    public partial class App : Application
+    {
+    }
+}

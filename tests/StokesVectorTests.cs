@@ -1,0 +1,72 @@
+using System;
+using Xunit;
+
+namespace StokesUI.Tests
+{
+    public class StokesVectorTests
+    {
+        /// <summary>
+        /// The main window's lab frame: inverted direction and circular sign, reference angle 22.5
+        /// degrees of orientation, so Q and U turn by 45 degrees.
+        /// </summary>
+        [Fact]
+        public void LabFrameCorrectedVectorGivesItsPolarizationFigures()
+        {
+            StokesVector Vector = new StokesVector { I = 1, Q = 0.6, U = 0, V = 0.8 };
+            Vector.InvertAngle(true);
+            Vector.InvertV(true);
+            Vector.Rotate(2 * 22.5 * Math.PI / 180);
+
+            Assert.Equal(-0.6 / Math.Sqrt(2), Vector.Q, 12);
+            Assert.Equal(-0.6 / Math.Sqrt(2), Vector.U, 12);
+            Assert.Equal(-0.8, Vector.V, 12);
+            Assert.Equal(1, Vector.DOP, 12);
+            Assert.Equal(0.6, Vector.DOLP, 12);
+            Assert.Equal(0.8, Vector.DOCP, 12);
+            Assert.Equal(Math.PI / 8, Vector.Orientation, 12);
+            Assert.Equal(-0.5, Vector.Ellipticity, 12);
+            Assert.Equal(Math.Sqrt(0.75), Vector.Eccentricity, 12);
+        }
+
+        [Fact]
+        public void FlagsOffLeaveTheVectorAsReceived()
+        {
+            StokesVector Vector = new StokesVector { I = 1, Q = 0.6, U = 0.2, V = 0.8 };
+            Vector.InvertAngle(false);
+            Vector.InvertV(false);
+
+            Assert.Equal(0.6, Vector.Q);
+            Assert.Equal(0.2, Vector.U);
+            Assert.Equal(0.8, Vector.V);
+        }
+
+        /// <summary>
+        /// Orientation takes Atan of U/Q: it stays within -pi/4..pi/4 and loses the quadrant, Q = 0
+        /// gives +/-pi/4, and Q = U = 0 gives NaN.
+        /// </summary>
+        [Theory]
+        [InlineData(-1, 0, 0)]
+        [InlineData(-1, -1, Math.PI / 8)]
+        [InlineData(0, 1, Math.PI / 4)]
+        [InlineData(0, -1, -Math.PI / 4)]
+        [InlineData(0, 0, double.NaN)]
+        public void OrientationFollowsTheAtanRule(double Q, double U, double Expected)
+        {
+            StokesVector Vector = new StokesVector { I = 1, Q = Q, U = U, V = 0 };
+
+            Assert.Equal(Expected, Vector.Orientation, 12);
+        }
+
+        [Fact]
+        public void ZeroIntensityGivesInfinityOrNaNRatherThanAnException()
+        {
+            StokesVector Light = new StokesVector { I = 0, Q = 0.6, U = 0, V = 0.8 };
+            StokesVector Dark = new StokesVector { I = 0, Q = 0, U = 0, V = 0 };
+
+            Assert.Equal(double.PositiveInfinity, Light.DOP);
+            Assert.Equal(double.PositiveInfinity, Light.DOCP);
+            Assert.True(double.IsNaN(Dark.DOP));
+            Assert.True(double.IsNaN(Dark.DOLP));
+        }
+    }
+}
