@@ -9,6 +9,7 @@ using OxyPlot.Series;
 using System.Timers;
 using System.ComponentModel;
 using System.IO;
+using MathNet.Numerics.Statistics;
 
 namespace StokesUI.viewModels
 {
@@ -333,13 +334,14 @@ namespace StokesUI.viewModels
         /// </summary>
         internal bool ClearAll()
         {
-            // The set-point line is not cleared, and StdDev is not reset.
+            // The set-point line is not cleared.
             SeriesIntensity.Points.Clear();
             SeriesSinModel.Points.Clear();
             Index = 0;
             Min = 0;
             Max = 0;
             Mean = 0;
+            StdDev = 0;
 
             UpdatePlot();
             return true;
@@ -370,6 +372,8 @@ namespace StokesUI.viewModels
                 Max = (int)SeriesIntensity.Points.Max((p) => p.Y);
                 Min = (int)SeriesIntensity.Points.Min((p) => p.Y);
                 Mean = SeriesIntensity.Points.Average((p) => p.Y);
+                // Sample standard deviation (divides by n - 1), as the Stokes statistics use.
+                StdDev = SeriesIntensity.Points.Select((p) => p.Y).StandardDeviation();
             }
         }
         /// <summary>

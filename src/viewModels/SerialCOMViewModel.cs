@@ -100,6 +100,17 @@ namespace StokesUI.viewModels
             {
                 OnPropertyChanged("MotorStatusString");
             }
+            else if (e.PropertyName == "IsMotorOn")
+            {
+                // The indicator colour is derived from the flag, so it is raised with it.
+                OnPropertyChanged("IsMotorOn");
+                OnPropertyChanged("MotorOnColor");
+            }
+            else if (e.PropertyName == "IsOpen")
+            {
+                OnPropertyChanged("IsOpen");
+                OnPropertyChanged("IsOpenColor");
+            }
             else if (e.PropertyName == "ThetaRetarder")
             {
                 // Calibration values are mirrored into local fields so they can be edited in the
