@@ -388,6 +388,12 @@ namespace StokesUI.Calibration
         public override void Cancel()
         {
             SerialCOM.PropertyChanged -= new PropertyChangedEventHandler(SerialCOM_PropertyChanged);
+            SerialCOM.NewFrequencyComponentReceived -= new PolSNAPDataConnection.NewFrequencyComponentEventHandler(SerialCOM_NewFrequencyComponentReceived);
+            // The motor is refused while sampling, so a running sweep is stopped first.
+            if (SerialCOM.IsSampling)
+            {
+                SerialCOM.StopSamples();
+            }
             SerialCOM.SetMotorOff();
             if(Status != CalibrationStatus.Collected)
             {

@@ -510,6 +510,8 @@ namespace StokesUI.Calibration
         /// </summary>
         private void CalibrationTableReady()
         {
+            // The table this apply asked for has arrived; later table reads are not this apply's.
+            InApply = false;
             ReturnedCalibrationTable = SerialCOM.WavelengthCalibration;
             if (WavelengthCalibrationWindow == null)
             {
@@ -658,7 +660,7 @@ namespace StokesUI.Calibration
                 };
                 CurrentData.Add(NewData);
                 NumberOfSamplesCollectedInBatch++;
-                if (NumberOfSamplesCollectedInBatch > NumberOfSamplesToCollectPerBatch)
+                if (NumberOfSamplesCollectedInBatch >= NumberOfSamplesToCollectPerBatch)
                 {
                     Status = CalibrationStatus.CollectingRough;
                 }

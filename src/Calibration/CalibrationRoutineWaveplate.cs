@@ -59,6 +59,8 @@ namespace StokesUI.Calibration
         public CalibrationRoutineWaveplate(PolSNAPDataConnection SerialCOM)
         {
             Name = "Waveplate calibration";
+            // Collected samples can be saved at any stage, as in the polarizer waveplate routine.
+            SaveAlwaysEnabled = true;
 
             Status = CalibrationStatus.Uncollected;
 
@@ -151,6 +153,9 @@ namespace StokesUI.Calibration
             // PropertyChanged handler once the table arrives.
             if (AcceptableFound)
             {
+                // Subscribed here too, so a loaded run hears the table it asks for.
+                SerialCOM.PropertyChanged -= SerialCOM_PropertyChanged;
+                SerialCOM.PropertyChanged += SerialCOM_PropertyChanged;
                 InApply = true;
                 SerialCOM.GetWavelengthCalibration();
             }
@@ -162,6 +167,8 @@ namespace StokesUI.Calibration
 
         void CalibrationTableReady()
         {
+            // The table this apply asked for has arrived; later table reads are not this apply's.
+            InApply = false;
             // Show dialog
             ReturnedCalibrationTable = SerialCOM.WavelengthCalibration;
 
@@ -213,6 +220,14 @@ namespace StokesUI.Calibration
             // Detaching here stops table and gain updates from reaching this routine after
             // cancellation.
             SerialCOM.PropertyChanged -= SerialCOM_PropertyChanged;
+            SerialCOM.AutoGainCompleteReceived -= SerialCOM_AutoGainCompleteReceived;
+            SerialCOM.NewIvPVectorReceived -= SerialCOM_NewIvPVectorReceivedAutoGain;
+            SerialCOM.NewFrequencyComponentReceived -= SerialCOM_NewFrequencyComponentReceived;
+            // The motor is refused while sampling, so a running run is stopped first.
+            if (SerialCOM.IsSampling)
+            {
+                SerialCOM.StopSamples();
+            }
 
             SerialCOM.SetMotorOff();
 
@@ -228,7 +243,7 @@ namespace StokesUI.Calibration
             CurrentSamplesCollectedInRun = 0;
             LastPhase = -1;
             AutoGainComplete = false;
-            AcceptableFound = true;
+            AcceptableFound = false;
 
             CurrentData.Clear();
             Plot.Clear();
@@ -542,6 +557,23 @@ namespace StokesUI.Calibration
                 using (var FileStream = new StreamWriter(Filename, append: false))
                 {
                     var csv = new CsvHelper.CsvWriter(FileStream);
+                    // A header row, then one row per collected sample, as the polarizer waveplate
+                    // routine saves them.
+                    csv.WriteField("DC");
+                    csv.WriteField("Sin2F");
+                    csv.WriteField("Cos2F");
+                    csv.WriteField("Sin4F");
+                    csv.WriteField("Cos4F");
+                    csv.NextRecord();
+                    foreach (FrequencyComponentVector Sample in CurrentData)
+                    {
+                        csv.WriteField<double>(Sample.DC);
+                        csv.WriteField<double>(Sample.Sin2F);
+                        csv.WriteField<double>(Sample.Cos2F);
+                        csv.WriteField<double>(Sample.Sin4F);
+                        csv.WriteField<double>(Sample.Cos4F);
+                        csv.NextRecord();
+                    }
                     csv.Dispose();
                 }
             }
@@ -563,7 +595,35 @@ namespace StokesUI.Calibration
                         HasHeaderRecord = false
                     };
                     var csv = new CsvHelper.CsvReader(FileStream);
+                    List<FrequencyComponentVector> LoadedData = new List<FrequencyComponentVector>();
+                    while (csv.Read())
+                    {
+                        // The header row, and any row with a field that is not a number, is
+                        // passed over.
+                        double DC, Sin2F, Cos2F, Sin4F, Cos4F;
+                        if (csv.TryGetField(0, out DC) && csv.TryGetField(1, out Sin2F) && csv.TryGetField(2, out Cos2F)
+                            && csv.TryGetField(3, out Sin4F) && csv.TryGetField(4, out Cos4F))
+                        {
+                            LoadedData.Add(new FrequencyComponentVector { DC = DC, Sin2F = Sin2F, Cos2F = Cos2F, Sin4F = Sin4F, Cos4F = Cos4F });
+                        }
+                    }
                     csv.Dispose();
+
+                    if (LoadedData.Count > 0)
+                    {
+                        // The loaded samples are processed as one finished run, with the gain and
+                        // correction parameters the connection last received; without them
+                        // ProcessData throws and the load is reported below.
+                        CurrentGain = SerialCOM.DetectorGain;
+                        Current2FPhaseParameters = SerialCOM.AdjustmentParameters2F;
+                        Current4FPhaseParameters = SerialCOM.AdjustmentParameters4F;
+                        Current2FAmplitudeParameters = SerialCOM.AmplitudeParameters2F;
+                        Current4FAmplitudeParameters = SerialCOM.AmplitudeParameters4F;
+                        CurrentDCAmplitudeParameters = SerialCOM.AmplitudeParametersDC;
+                        CurrentData = LoadedData;
+                        CurrentSamplesCollectedInRun = CurrentData.Count;
+                        ProcessData();
+                    }
                 }
             }
             catch (Exception e)
