@@ -41,6 +41,11 @@ namespace StokesUI
         /// read themselves during their auto-gain.
         /// </summary>
         bool IvPRunOn = false;
+        /// <summary>
+        /// True from Start until that run ends, so AutoStopMotor leaves the calibration routines'
+        /// runs alone.
+        /// </summary>
+        bool RunOn = false;
 
         public MainWindow()
         {
@@ -125,9 +130,13 @@ namespace StokesUI
             {
                 UpdateRunButtons();
             }
-            if (e.PropertyName == "IsSampling" && !SerialCOM.IsSampling && InterfaceView.AutoStopMotor)
+            if (e.PropertyName == "IsSampling" && !SerialCOM.IsSampling && RunOn)
             {
-                SerialCOM.SetMotorOff();
+                RunOn = false;
+                if (InterfaceView.AutoStopMotor)
+                {
+                    SerialCOM.SetMotorOff();
+                }
             }
         }
 
@@ -150,6 +159,7 @@ namespace StokesUI
         #region Run
         private void Start_Click(object sender, RoutedEventArgs e)
         {
+            RunOn = true;
             IvPRunOn = InterfaceView.ChartIndex == 1;
             if (InterfaceView.ChartIndex == 1)
             {
