@@ -223,7 +223,7 @@ namespace StokesUI.Calibration
             SerialCOM.AutoGainCompleteReceived -= SerialCOM_AutoGainCompleteReceived;
             SerialCOM.NewIvPVectorReceived -= SerialCOM_NewIvPVectorReceivedAutoGain;
             SerialCOM.NewFrequencyComponentReceived -= SerialCOM_NewFrequencyComponentReceived;
-            // The motor is refused while sampling, so a running run is stopped first.
+            // The motor is refused while sampling, so a running collection is stopped first.
             if (SerialCOM.IsSampling)
             {
                 SerialCOM.StopSamples();
