@@ -24,13 +24,12 @@ namespace StokesUI
         }
 
         /// <summary>
-        /// Negating both Q and U flips the orientation sign while leaving DOLP unchanged.
+        /// Negating U mirrors the angle: it flips the orientation sign while leaving DOLP unchanged.
         /// </summary>
         public void InvertAngle(bool Invert)
         {
             if (Invert)
             {
-                Q = -1 * Q;
                 U = -1 * U;
             }
         }

@@ -7,23 +7,29 @@ namespace StokesUI.Tests
     {
         /// <summary>
         /// The main window's lab frame: inverted direction and circular sign, reference angle 22.5
-        /// degrees of orientation, so Q and U turn by 45 degrees.
+        /// degrees of orientation, so Q and U turn by 45 degrees. Inverting the direction mirrors
+        /// the orientation and keeps DOLP.
         /// </summary>
         [Fact]
         public void LabFrameCorrectedVectorGivesItsPolarizationFigures()
         {
-            StokesVector Vector = new StokesVector { I = 1, Q = 0.6, U = 0, V = 0.8 };
+            StokesVector Received = new StokesVector { I = 1, Q = 0.36, U = 0.48, V = 0.8 };
+            StokesVector Vector = new StokesVector { I = 1, Q = 0.36, U = 0.48, V = 0.8 };
             Vector.InvertAngle(true);
             Vector.InvertV(true);
+
+            Assert.Equal(-Received.Orientation, Vector.Orientation, 12);
+            Assert.Equal(Received.DOLP, Vector.DOLP, 12);
+
             Vector.Rotate(2 * 22.5 * Math.PI / 180);
 
-            Assert.Equal(-0.6 / Math.Sqrt(2), Vector.Q, 12);
-            Assert.Equal(-0.6 / Math.Sqrt(2), Vector.U, 12);
+            Assert.Equal(0.84 / Math.Sqrt(2), Vector.Q, 12);
+            Assert.Equal(-0.12 / Math.Sqrt(2), Vector.U, 12);
             Assert.Equal(-0.8, Vector.V, 12);
             Assert.Equal(1, Vector.DOP, 12);
             Assert.Equal(0.6, Vector.DOLP, 12);
             Assert.Equal(0.8, Vector.DOCP, 12);
-            Assert.Equal(Math.PI / 8, Vector.Orientation, 12);
+            Assert.Equal(-Received.Orientation + Math.PI / 8, Vector.Orientation, 12);
             Assert.Equal(-0.5, Vector.Ellipticity, 12);
             Assert.Equal(Math.Sqrt(0.75), Vector.Eccentricity, 12);
         }
