@@ -47,10 +47,6 @@ namespace StokesUI.viewModels
             serialCOM.PropertyChanged += SerialCOM_PropertyChanged;
             COMPortList = DataConnection.PolSNAPDataConnection.getCOMlist().ToList();
             CalibrationList = new WavelengthCalibrationTableView(InputTable);
-            // Removing the handler before adding it keeps at most one subscription. Removing a
-            // handler that was never attached does nothing.
-            CalibrationList.CollectionChanged -= CalibrationList_CollectionChanged;
-            CalibrationList.CollectionChanged += CalibrationList_CollectionChanged;
             // Settings.Default is a single shared instance. Removing first keeps this instance
             // from being subscribed twice.
             Properties.Settings.Default.PropertyChanged -= Default_PropertyChanged;
@@ -129,6 +125,14 @@ namespace StokesUI.viewModels
         private void CalibrationList_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             UpdateButtonsEnabled();
+        }
+
+        private void CalibrationList_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == "KeepCount")
+            {
+                UpdateButtonsEnabled();
+            }
         }
 
         private void SerialCOM_PropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -235,7 +239,15 @@ namespace StokesUI.viewModels
             set
             {
                 _CalibrationList = value;
+                // Every list that replaces the old one (Cancel, Load, a table from the device)
+                // gets the handlers, so the button rules keep following rows and Keep ticks.
+                // Removing a handler before adding it keeps at most one subscription.
+                _CalibrationList.CollectionChanged -= CalibrationList_CollectionChanged;
+                _CalibrationList.CollectionChanged += CalibrationList_CollectionChanged;
+                ((INotifyPropertyChanged)_CalibrationList).PropertyChanged -= CalibrationList_PropertyChanged;
+                ((INotifyPropertyChanged)_CalibrationList).PropertyChanged += CalibrationList_PropertyChanged;
                 NotifyPropertyChanged();
+                UpdateButtonsEnabled();
             }
         }
         /// <summary>
