@@ -2526,6 +2526,9 @@ namespace StokesUI.DataConnection
             // The worker resumes only after the whole handshake. An exception above leaves it
             // paused.
             SerialCOM.IsPaused = false;
+            // The table is read back once the reader runs again, so WavelengthCalibration and
+            // every window show what the device now holds.
+            GetWavelengthCalibration();
         }
 
         #endregion
