@@ -557,6 +557,16 @@ namespace StokesUI.Calibration
                 using (var FileStream = new StreamWriter(Filename, append: false))
                 {
                     var csv = new CsvHelper.CsvWriter(FileStream);
+                    // The detector gain and the five correction parameter sets the run used come
+                    // first, one named row each, so Load evaluates the samples as they were taken.
+                    csv.WriteField("Gain");
+                    csv.WriteField<double>(CurrentGain);
+                    csv.NextRecord();
+                    WriteParameters(csv, "Phase 2F", Current2FPhaseParameters);
+                    WriteParameters(csv, "Phase 4F", Current4FPhaseParameters);
+                    WriteParameters(csv, "Amplitude 2F", Current2FAmplitudeParameters);
+                    WriteParameters(csv, "Amplitude 4F", Current4FAmplitudeParameters);
+                    WriteParameters(csv, "Amplitude DC", CurrentDCAmplitudeParameters);
                     // A header row, then one row per collected sample, as the polarizer waveplate
                     // routine saves them.
                     csv.WriteField("DC");
@@ -584,6 +594,32 @@ namespace StokesUI.Calibration
             }
         }
 
+        void WriteParameters(CsvHelper.CsvWriter csv, string Name, double[] Parameters)
+        {
+            csv.WriteField(Name);
+            if (Parameters != null)
+            {
+                foreach (double Value in Parameters)
+                {
+                    csv.WriteField<double>(Value);
+                }
+            }
+            csv.NextRecord();
+        }
+
+        /// <summary>
+        /// The values that follow the name in a parameter row written by WriteParameters.
+        /// </summary>
+        double[] ReadParameters(CsvHelper.CsvReader csv)
+        {
+            double[] Values = new double[csv.Context.Record.Length - 1];
+            for (int i = 0; i < Values.Length; i++)
+            {
+                csv.TryGetField(i + 1, out Values[i]);
+            }
+            return Values;
+        }
+
         public override void Load(string Filename)
         {
             try
@@ -596,6 +632,14 @@ namespace StokesUI.Calibration
                     };
                     var csv = new CsvHelper.CsvReader(FileStream);
                     List<FrequencyComponentVector> LoadedData = new List<FrequencyComponentVector>();
+                    // The gain and parameter sets saved with the samples replace these; a file
+                    // without them is evaluated with the ones the connection last received.
+                    double Gain = SerialCOM.DetectorGain;
+                    double[] Phase2F = SerialCOM.AdjustmentParameters2F;
+                    double[] Phase4F = SerialCOM.AdjustmentParameters4F;
+                    double[] Amplitude2F = SerialCOM.AmplitudeParameters2F;
+                    double[] Amplitude4F = SerialCOM.AmplitudeParameters4F;
+                    double[] AmplitudeDC = SerialCOM.AmplitudeParametersDC;
                     while (csv.Read())
                     {
                         // The header row, and any row with a field that is not a number, is
@@ -606,20 +650,33 @@ namespace StokesUI.Calibration
                         {
                             LoadedData.Add(new FrequencyComponentVector { DC = DC, Sin2F = Sin2F, Cos2F = Cos2F, Sin4F = Sin4F, Cos4F = Cos4F });
                         }
+                        else
+                        {
+                            switch (csv.GetField(0))
+                            {
+                                case "Gain": csv.TryGetField(1, out Gain); break;
+                                case "Phase 2F": Phase2F = ReadParameters(csv); break;
+                                case "Phase 4F": Phase4F = ReadParameters(csv); break;
+                                case "Amplitude 2F": Amplitude2F = ReadParameters(csv); break;
+                                case "Amplitude 4F": Amplitude4F = ReadParameters(csv); break;
+                                case "Amplitude DC": AmplitudeDC = ReadParameters(csv); break;
+                            }
+                        }
                     }
                     csv.Dispose();
 
                     if (LoadedData.Count > 0)
                     {
-                        // The loaded samples are processed as one finished run, with the gain and
-                        // correction parameters the connection last received; without them
-                        // ProcessData throws and the load is reported below.
-                        CurrentGain = SerialCOM.DetectorGain;
-                        Current2FPhaseParameters = SerialCOM.AdjustmentParameters2F;
-                        Current4FPhaseParameters = SerialCOM.AdjustmentParameters4F;
-                        Current2FAmplitudeParameters = SerialCOM.AmplitudeParameters2F;
-                        Current4FAmplitudeParameters = SerialCOM.AmplitudeParameters4F;
-                        CurrentDCAmplitudeParameters = SerialCOM.AmplitudeParametersDC;
+                        // The loaded samples are processed as one finished run; without a full
+                        // parameter set ProcessData throws and the load is reported below. An
+                        // earlier run's result is dropped first, so only this file can be applied.
+                        AcceptableFound = false;
+                        CurrentGain = Gain;
+                        Current2FPhaseParameters = Phase2F;
+                        Current4FPhaseParameters = Phase4F;
+                        Current2FAmplitudeParameters = Amplitude2F;
+                        Current4FAmplitudeParameters = Amplitude4F;
+                        CurrentDCAmplitudeParameters = AmplitudeDC;
                         CurrentData = LoadedData;
                         CurrentSamplesCollectedInRun = CurrentData.Count;
                         ProcessData();
