@@ -70,14 +70,14 @@ namespace StokesUI
         }
 
         /// <summary>
-        /// Atan of U/Q only covers -pi/4..pi/4 and loses the quadrant; Q = 0 gives +/-pi/4, or NaN
-        /// when U is also 0.
+        /// Atan2 of U and Q keeps the quadrant, so the orientation covers -pi/2..pi/2; Q = U = 0
+        /// gives 0.
         /// </summary>
         public double Orientation
         {
             get
             {
-                return 0.5 * Math.Atan(U / Q);
+                return 0.5 * Math.Atan2(U, Q);
             }
         }
 

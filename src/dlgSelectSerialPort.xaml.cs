@@ -66,6 +66,7 @@ namespace StokesUI
                     SerialCOM.COMPort = StokesUI.Properties.Settings.Default.DefaultCOMPort;
                     SerialCOM.Open();
                     SettingsView.RequestDataFromSerialCOM();
+                    SettingsView.RequestCalibrationTable();
                 }
             }
 

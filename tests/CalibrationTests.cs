@@ -20,6 +20,21 @@ namespace StokesUI.Tests
             Assert.True(Result.FMin < 1e-6);
         }
 
+        /// <summary>
+        /// Away from its minimum the function is flat, so reflection and contraction fail and
+        /// every step shrinks the simplex toward the best vertex.
+        /// </summary>
+        [Fact]
+        public void ShrinkStepsKeepTheBestVertex()
+        {
+            Func<Vector<double>, double> Plateau = x => x[0] == 1 && x[1] == 2 ? 0 : 1;
+
+            OptimizerNelderMead.MinimizerResults Result = new OptimizerNelderMead().fmin(Plateau, Vector<double>.Build.DenseOfArray(new double[] { 1, 2 }));
+
+            Assert.Equal(new double[] { 1, 2 }, Result.Result.ToArray());
+            Assert.Equal(0, Result.FMin);
+        }
+
         [Fact]
         public void ExtraArgumentsReachTheFunctionAfterTheVariables()
         {

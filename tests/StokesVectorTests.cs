@@ -47,16 +47,15 @@ namespace StokesUI.Tests
         }
 
         /// <summary>
-        /// Orientation takes Atan of U/Q: it stays within -pi/4..pi/4 and loses the quadrant, Q = 0
-        /// gives +/-pi/4, and Q = U = 0 gives NaN.
+        /// Orientation takes Atan2 of U and Q: it keeps the quadrant within -pi/2..pi/2, and
+        /// Q = U = 0 gives 0.
         /// </summary>
         [Theory]
-        [InlineData(-1, 0, 0)]
-        [InlineData(-1, -1, Math.PI / 8)]
+        [InlineData(-1, 0, Math.PI / 2)]
+        [InlineData(-1, -1, -3 * Math.PI / 8)]
         [InlineData(0, 1, Math.PI / 4)]
-        [InlineData(0, -1, -Math.PI / 4)]
-        [InlineData(0, 0, double.NaN)]
-        public void OrientationFollowsTheAtanRule(double Q, double U, double Expected)
+        [InlineData(0, 0, 0)]
+        public void OrientationKeepsTheQuadrant(double Q, double U, double Expected)
         {
             StokesVector Vector = new StokesVector { I = 1, Q = Q, U = U, V = 0 };
 

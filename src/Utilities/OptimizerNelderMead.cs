@@ -158,14 +158,14 @@ namespace StokesUI.Utilities
                 }
             }
 
-            var one2np1 = Generate.LinearRangeInt32(1, N + 1);
+            var one2np1 = Generate.LinearRangeInt32(1, N);
             Vector<double> fsim = Vector<double>.Build.Dense(N + 1, 0);
             for(int k = 0; k < N+1;k++)
             {
                 fsim[k] = func(sim.Row(k));
             }
 
-            List<int> ind = Generate.LinearRangeInt32(0, N+1).ToList();
+            List<int> ind = Generate.LinearRangeInt32(0, N).ToList();
             // fsim is sorted in place and ind carries the original row numbers, which reorder sim
             // to match.
             Sorting.Sort(fsim, ind);
@@ -287,7 +287,7 @@ namespace StokesUI.Utilities
                 }
                 // Re-sort each iteration so row 0 stays the best and row N the worst for the next
                 // step.
-                ind = Generate.LinearRangeInt32(0, N + 1).ToList();
+                ind = Generate.LinearRangeInt32(0, N).ToList();
                 Sorting.Sort(fsim, ind);
 
                 sim1 = Matrix<double>.Build.DenseOfMatrix(sim);

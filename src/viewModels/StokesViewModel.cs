@@ -464,7 +464,7 @@ namespace StokesUI.viewModels
                DoP = Math.Pow((Math.Pow(Q, 2) + Math.Pow(U, 2) + Math.Pow(V, 2)), 0.5) / I,
                DoLP = Math.Pow((Math.Pow(Q, 2) + Math.Pow(U, 2)), 0.5) / I,
                DoCP = Math.Abs(V) / I,
-               Orientation = 0.5 * Math.Atan(U / Q),
+               Orientation = 0.5 * Math.Atan2(U, Q),
                Ellipticity = V / (I + Math.Pow((Math.Pow(Q, 2) + Math.Pow(U, 2)), 0.5)),
                Eccentricity = Math.Pow((1 - Math.Pow((V / (I + Math.Pow((Math.Pow(Q, 2) + Math.Pow(U, 2)), 0.5))), 2)), 0.5)
             });
@@ -607,8 +607,8 @@ namespace StokesUI.viewModels
          // px05=0.6 and pV=1.0. That makes a=√0.8≈0.894, b=√0.2≈0.447 and t=0.
          double a = Math.Pow(0.5 * (pV + px05), 0.5);
          double b = Math.Pow(0.5 * (pV - px05), 0.5);
-         // Atan2 keeps the quadrant of (Q, U), so the tilt t covers −π/2..π/2. This differs from
-         // the Atan used for Orientation below.
+         // Atan2 keeps the quadrant of (Q, U), so the tilt t covers −π/2..π/2, as Orientation
+         // below does.
          double t = 0.5 * Math.Atan2(s.U, s.Q);
          DataPoint P;
          DataPoint P2 = new DataPoint(0.0, 0.0);
@@ -709,9 +709,8 @@ namespace StokesUI.viewModels
          CurrentDOP = Math.Pow((Math.Pow(s.Q, 2) + Math.Pow(s.U, 2) + Math.Pow(s.V, 2)), 0.5) / s.I;
          CurrentDOLP = Math.Pow((Math.Pow(s.Q, 2) + Math.Pow(s.U, 2)), 0.5) / s.I;
          CurrentDOCP = Math.Abs(s.V) / s.I;
-         // Atan of U/Q limits Orientation to −π/4..π/4 and loses the quadrant. Q=0 makes U/Q
-         // infinite and gives ±π/4.
-         CurrentOrientation = 0.5 * Math.Atan(s.U / s.Q);
+         // Atan2 keeps the quadrant, so Orientation covers −π/2..π/2.
+         CurrentOrientation = 0.5 * Math.Atan2(s.U, s.Q);
          CurrentEllipticity = s.V / (s.I + Math.Pow((Math.Pow(s.Q, 2) + Math.Pow(s.U, 2)), 0.5));
          CurrentEccentricity = Math.Pow((1 - Math.Pow((s.V / (s.I + Math.Pow((Math.Pow(s.Q, 2) + Math.Pow(s.U, 2)), 0.5))), 2)), 0.5);
 
@@ -760,7 +759,7 @@ namespace StokesUI.viewModels
             DoP.Add(Math.Pow((Math.Pow(v.Q, 2) + Math.Pow(v.U, 2) + Math.Pow(v.V, 2)), 0.5) / v.I);
             DoLP.Add(Math.Pow((Math.Pow(v.Q, 2) + Math.Pow(v.U, 2)), 0.5) / v.I);
             DoCP.Add(Math.Abs(v.V) / v.I);
-            Orientation.Add(0.5 * Math.Atan(v.U / v.Q));
+            Orientation.Add(0.5 * Math.Atan2(v.U, v.Q));
             Ellipticity.Add(v.V / (v.I + Math.Pow((Math.Pow(v.Q, 2) + Math.Pow(v.U, 2)), 0.5)));
             Eccentricity.Add(Math.Pow((1 - Math.Pow((v.V / (v.I + Math.Pow((Math.Pow(v.Q, 2) + Math.Pow(v.U, 2)), 0.5))), 2)), 0.5));
          }
