@@ -54,7 +54,7 @@ namespace StokesUI.viewModels
             // Raised once at construction so that bindings read the current saved values.
             OnPropertyChanged("DefaultSaveDirectory");
             OnPropertyChanged("CircularSignNegate");
-            OnPropertyChanged("CircularSignNegate");
+            OnPropertyChanged("RotationDirectionInvert");
             OnPropertyChanged("LabReferenceAngle");
 
             // The device replies asynchronously, so the correction fields stay at 0 until each
@@ -111,9 +111,9 @@ namespace StokesUI.viewModels
                     OnPropertyChanged("CircularSignNegate");
 
                 }
-                else if (e.PropertyName == "RotationDirectionInvert")
+                else if (e.PropertyName == "ReferenceDirection")
                 {
-                    OnPropertyChanged("CircularSignNegate");
+                    OnPropertyChanged("RotationDirectionInvert");
                 }
                 else if (e.PropertyName == "ReferenceAngle")
                 {

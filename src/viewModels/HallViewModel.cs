@@ -42,7 +42,7 @@ namespace StokesUI.viewModels
         #endregion
 
         #region Private Variables
-        private Queue<string> PropertiesChangedQueue = new Queue<string>();
+        private System.Collections.Concurrent.ConcurrentQueue<string> PropertiesChangedQueue = new System.Collections.Concurrent.ConcurrentQueue<string>();
         private DateTime PropertyLastUpdateTime;
         private DateTime LastUpdateTime;
         private TimeSpan PropertyUpdateRate = TimeSpan.FromSeconds(0.25);
@@ -229,9 +229,9 @@ namespace StokesUI.viewModels
             if (PropertyUpdateTimer.Enabled == false)
             {
                 //its been longer than referesh rate since last update, and the queue property isn't already set. Do refresh and refresh all properties in the queue.
-                if (DateTime.Now - LastUpdateTime > UpdateRate)
+                if (DateTime.Now - PropertyLastUpdateTime > PropertyUpdateRate)
                 {
-                    LastUpdateTime = DateTime.Now;
+                    PropertyLastUpdateTime = DateTime.Now;
 
                     //push all changes
                     PushPropertiesChangedQueue();
@@ -249,11 +249,11 @@ namespace StokesUI.viewModels
         }
         private void PushPropertiesChangedQueue()
         {
-            while (PropertiesChangedQueue.Count > 0)
+            while (PropertiesChangedQueue.TryDequeue(out string Name))
             {
                 // FIFO order, so listeners see properties in the order they first changed since
                 // the last flush.
-                FireOnPropertiesChanged(PropertiesChangedQueue.Dequeue());
+                FireOnPropertiesChanged(Name);
             }
         }
         /// <summary>

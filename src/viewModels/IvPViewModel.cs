@@ -174,10 +174,8 @@ namespace StokesUI.viewModels
                 // The set-point line is redrawn as two points spanning the full phase axis 0..2π,
                 // so it stays horizontal however the axis is zoomed.
                 SeriesHSP.Points.Clear();
-                // Uses the raw value, not the clamped _HSP, so a value of 5000 is stored as 4095
-                // but drawn at 5000.
-                SeriesHSP.Points.Add(new DataPoint(0, value));
-                SeriesHSP.Points.Add(new DataPoint(2.0 * Math.PI, value));
+                SeriesHSP.Points.Add(new DataPoint(0, _HSP));
+                SeriesHSP.Points.Add(new DataPoint(2.0 * Math.PI, _HSP));
                 UpdatePlot();
             }
         }
@@ -407,7 +405,7 @@ namespace StokesUI.viewModels
         /// Queue to keep track of all the properties that have been changed
         /// so that when its pushed to the UI, we can update the values.
         /// </summary>
-        private Queue<string> PropertiesChangedQueue = new Queue<string>();
+        private System.Collections.Concurrent.ConcurrentQueue<string> PropertiesChangedQueue = new System.Collections.Concurrent.ConcurrentQueue<string>();
 
         /// <summary>
         /// On a property changed, 
@@ -423,11 +421,11 @@ namespace StokesUI.viewModels
 
             if (!PropertyUpdateTimer.Enabled)
             {
-                // Compares against LastUpdateTime, which UpdatePlot also resets, so a plot redraw
-                // can delay property pushes and the reverse.
-                if (DateTime.Now - LastUpdateTime > UpdateRate)
+                // Compares against PropertyLastUpdateTime, apart from the redraw's LastUpdateTime,
+                // so redraws and property pushes do not delay each other.
+                if (DateTime.Now - PropertyLastUpdateTime > PropertyUpdateRate)
                 {
-                    LastUpdateTime = DateTime.Now;
+                    PropertyLastUpdateTime = DateTime.Now;
                     PushPropertiesChangedQueue();
                 }
                 else
@@ -449,8 +447,8 @@ namespace StokesUI.viewModels
         /// </summary>
         private void PushPropertiesChangedQueue()
         {
-            while (PropertiesChangedQueue.Count > 0)
-                FireOnPropertiesChanged(PropertiesChangedQueue.Dequeue());
+            while (PropertiesChangedQueue.TryDequeue(out string Name))
+                FireOnPropertiesChanged(Name);
         }
 
         /// <summary>

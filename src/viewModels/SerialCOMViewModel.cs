@@ -59,6 +59,7 @@ namespace StokesUI.viewModels
             {
                 // The percentage is derived from IntensityHigh, so it has to be raised here. The
                 // UI would not otherwise learn that it changed.
+                OnPropertyChanged("IntensityHigh");
                 OnPropertyChanged("IntensityHighPercentage");
                 CheckIntensityHighLevel();
             }

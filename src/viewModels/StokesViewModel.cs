@@ -298,7 +298,7 @@ namespace StokesUI.viewModels
          set { _StdDevEccentricity = value; OnPropertyChanged("StdDevEccentricity"); }
       }
 
-      private Queue<string> PropertiesChangedQueue = new Queue<string>();
+      private System.Collections.Concurrent.ConcurrentQueue<string> PropertiesChangedQueue = new System.Collections.Concurrent.ConcurrentQueue<string>();
       private TimeSpan PropertyUpdateRate = TimeSpan.FromSeconds(1.0 / 4);
       private Timer PropertyUpdateTimer = new Timer();
       private TimeSpan UpdateRate = TimeSpan.FromSeconds(1.0 / 4);
@@ -588,6 +588,7 @@ namespace StokesUI.viewModels
       {
          if (Normalize)
          {
+            s = new StokesVector { I = s.I, Q = s.Q, U = s.U, V = s.V };
             s.Q = s.Q / s.I;
             s.U = s.U / s.I;
             s.V = s.V / s.I;
@@ -714,8 +715,7 @@ namespace StokesUI.viewModels
          CurrentEllipticity = s.V / (s.I + Math.Pow((Math.Pow(s.Q, 2) + Math.Pow(s.U, 2)), 0.5));
          CurrentEccentricity = Math.Pow((1 - Math.Pow((s.V / (s.I + Math.Pow((Math.Pow(s.Q, 2) + Math.Pow(s.U, 2)), 0.5))), 2)), 0.5);
 
-         // Runs after the Current values are taken. AddToEllipse can rescale the vector in place
-         // when Normalize is on.
+         // AddToEllipse rescales a copy when Normalize is on, so the stored vector stays raw.
          AddToEllipse(s);
 
          OnPropertyChanged("PlotCount");
@@ -826,9 +826,9 @@ namespace StokesUI.viewModels
 
          if (!PropertyUpdateTimer.Enabled)
          {
-            if (DateTime.Now - LastUpdateTime > UpdateRate)
+            if (DateTime.Now - PropertyLastUpdateTime > PropertyUpdateRate)
             {
-               LastUpdateTime = DateTime.Now;
+               PropertyLastUpdateTime = DateTime.Now;
                PushPropertiesChangedQueue();
             }
             else
@@ -842,9 +842,9 @@ namespace StokesUI.viewModels
       }
       private void PushPropertiesChangedQueue()
       {
-         while (PropertiesChangedQueue.Count > 0)
+         while (PropertiesChangedQueue.TryDequeue(out string Name))
          {
-            FireOnPropertiesChanged(PropertiesChangedQueue.Dequeue());
+            FireOnPropertiesChanged(Name);
          }
       }
       /// <summary>
