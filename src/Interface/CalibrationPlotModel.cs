@@ -111,7 +111,10 @@ namespace StokesUI.Interface
         {
             if (WaveformLineSeries.Keys.Contains(Key))
             {
-                WaveformLineSeries[Key].Points.Clear();
+                lock (SyncRoot)
+                {
+                    WaveformLineSeries[Key].Points.Clear();
+                }
             }
         }
         public void ClearWaveform()
@@ -119,7 +122,10 @@ namespace StokesUI.Interface
             List<string > Keys = WaveformLineSeries.Keys.ToList();
             for (int i = 0; i < Keys.Count; i++)
             {
-                WaveformLineSeries[Keys[i]].Points.Clear();
+                lock (SyncRoot)
+                {
+                    WaveformLineSeries[Keys[i]].Points.Clear();
+                }
             }
             Update();
         }
@@ -128,7 +134,10 @@ namespace StokesUI.Interface
             List<string> Keys = HorizontalLineSeries.Keys.ToList();
             for (int i = 0; i < Keys.Count; i++)
             {
-                HorizontalLineSeries[Keys[i]].Points.Clear();
+                lock (SyncRoot)
+                {
+                    HorizontalLineSeries[Keys[i]].Points.Clear();
+                }
             }
             Update();
         }
@@ -137,7 +146,10 @@ namespace StokesUI.Interface
             List<string> Keys = VerticalLineSeries.Keys.ToList();
             for (int i = 0; i < Keys.Count; i++)
             {
-                VerticalLineSeries[Keys[i]].Points.Clear();
+                lock (SyncRoot)
+                {
+                    VerticalLineSeries[Keys[i]].Points.Clear();
+                }
             }
             Update();
         }
@@ -187,16 +199,22 @@ namespace StokesUI.Interface
         /// </summary>
         public void SetVertical(string Key, double Level, double YStart, double YStop)
         {
-            VerticalLineSeries[Key].Points.Clear();
-            VerticalLineSeries[Key].Points.Add(new DataPoint(Level, YStart));
-            VerticalLineSeries[Key].Points.Add(new DataPoint(Level, YStop));
+            lock (SyncRoot)
+            {
+                VerticalLineSeries[Key].Points.Clear();
+                VerticalLineSeries[Key].Points.Add(new DataPoint(Level, YStart));
+                VerticalLineSeries[Key].Points.Add(new DataPoint(Level, YStop));
+            }
             Update();
         }
         public void SetHorizontal(string Key, double Level, double XStart = 0, double XStop = 1)
         {
-            HorizontalLineSeries[Key].Points.Clear();
-            HorizontalLineSeries[Key].Points.Add(new DataPoint(XStart, Level));
-            HorizontalLineSeries[Key].Points.Add(new DataPoint(XStop, Level));
+            lock (SyncRoot)
+            {
+                HorizontalLineSeries[Key].Points.Clear();
+                HorizontalLineSeries[Key].Points.Add(new DataPoint(XStart, Level));
+                HorizontalLineSeries[Key].Points.Add(new DataPoint(XStop, Level));
+            }
             Update();
         }
 
@@ -207,7 +225,10 @@ namespace StokesUI.Interface
         {
             DataPoint dataPoint = new DataPoint(XAxisValue, YAxisValue);
 
-            WaveformLineSeries[Key].Points.Add(dataPoint);
+            lock (SyncRoot)
+            {
+                WaveformLineSeries[Key].Points.Add(dataPoint);
+            }
             Update();
         }
 
@@ -220,7 +241,10 @@ namespace StokesUI.Interface
             for (int i = 0; i < XAxisValues.Length; i++)
             {
                 DataPoint dataPoint = new DataPoint(XAxisValues[i], YAxisValues[i]);
-                WaveformLineSeries[Key].Points.Add(dataPoint);
+                lock (SyncRoot)
+                {
+                    WaveformLineSeries[Key].Points.Add(dataPoint);
+                }
             }
             Update();
         }

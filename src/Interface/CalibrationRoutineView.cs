@@ -40,11 +40,12 @@ namespace StokesUI.Interface
         private void Routine_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             // A change of Status also changes the derived properties StatusColor and
-            // SelectionChangeIsEnabled, so those names are raised instead. Every other name is
+            // SelectionChangeIsEnabled, so those names are raised with it. Every other name is
             // passed through unchanged, which relies on this class exposing matching property
             // names.
             if (e.PropertyName == "Status")
             {
+                OnPropertyChanged("Status");
                 OnPropertyChanged("StatusColor");
                 OnPropertyChanged("SelectionChangeIsEnabled");
             }

@@ -335,9 +335,9 @@ namespace StokesUI.Interface
             }
             catch (System.Exception ex)
             {
-                // A failed save is reported only on the console; the user sees no dialog.
                 Console.WriteLine("Configuraton could not open file for saving: " + Filename);
                 Console.WriteLine(ex.ToString());
+                MessageBox.Show("Could not save configuration file.", "Error saving configuration", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -474,10 +474,9 @@ namespace StokesUI.Interface
             }
             catch (System.Exception ex)
             {
-                // Exceptions while opening or reading end up here and go only to the console. A
-                // parse failure instead shows the message box above.
                 Console.WriteLine("Configuration could not open file for loading: " + Filename);
                 Console.WriteLine(ex.ToString());
+                MessageBox.Show("Could not load configuration file.", "Error loading configuration", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
     }

@@ -66,7 +66,7 @@ namespace StokesUI.Interface
                 LastOldValue = Value;
                 MouseStarted = true;
             }
-            base.OnMouseLeftButtonDown(e);
+            base.OnPreviewMouseLeftButtonDown(e);
         }
 
         protected override void OnPreviewMouseLeftButtonUp(MouseButtonEventArgs e)
@@ -87,6 +87,8 @@ namespace StokesUI.Interface
                 LastOldValue = Value;
                 DragStarted = true;
             }
+            // A thumb drag is one interaction, so its completion raises and the mouse-up does not.
+            MouseStarted = false;
             base.OnThumbDragStarted(e);
         }
 
@@ -114,7 +116,7 @@ namespace StokesUI.Interface
                     KeyboardStarted = true;
                 }
             }
-            base.OnKeyDown(e);
+            base.OnPreviewKeyDown(e);
         }
 
         protected override void OnKeyUp(KeyEventArgs e)

@@ -66,7 +66,8 @@ namespace StokesUI.Interface
         {
             if (d is NumericalTextBox Target)
             {
-                StaticUpdateTextBox(Target);
+                // SetValue(double) clamps a bound value into the limits and redraws the text.
+                Target.SetValue((double)e.NewValue);
             }
         }
         #endregion
@@ -74,8 +75,8 @@ namespace StokesUI.Interface
         #region Public Properties
 
         // ValueMaximum
-        public static readonly DependencyProperty MaximumValueProperty = DependencyProperty.Register(
-        "MaximumValue", typeof(double), typeof(NumericalTextBox), new FrameworkPropertyMetadata(double.PositiveInfinity, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, MaximumValueProperty_PropertyChanged));
+        public static readonly DependencyProperty ValueMaximumProperty = DependencyProperty.Register(
+        "ValueMaximum", typeof(double), typeof(NumericalTextBox), new FrameworkPropertyMetadata(double.PositiveInfinity, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, MaximumValueProperty_PropertyChanged));
         public double ValueMaximum
         {
             get { return GetValueMaximum(); }
@@ -89,7 +90,7 @@ namespace StokesUI.Interface
             {
                 return Application.Current.Dispatcher.Invoke(() => GetValueMaximum());
             }
-            return (double)GetValue(MaximumValueProperty);
+            return (double)GetValue(ValueMaximumProperty);
         }
 
         private void SetValueMaximum(double NewValueInput)
@@ -99,7 +100,7 @@ namespace StokesUI.Interface
                 Application.Current.Dispatcher.Invoke(() => SetValueMaximum(NewValueInput));
                 return;
             }
-            SetValue(MaximumValueProperty, NewValueInput);
+            SetValue(ValueMaximumProperty, NewValueInput);
 
             // Lowering the maximum pulls the current value down with it. For example, Value 400
             // with a new maximum of 360 becomes 360.
@@ -108,8 +109,8 @@ namespace StokesUI.Interface
         }
 
         // ValueMinimum
-        public static readonly DependencyProperty MinimumValueProperty = DependencyProperty.Register(
-            "MinimumValue", typeof(double), typeof(NumericalTextBox), new FrameworkPropertyMetadata(double.NegativeInfinity, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, MinimumValueProperty_PropertyChanged));
+        public static readonly DependencyProperty ValueMinimumProperty = DependencyProperty.Register(
+            "ValueMinimum", typeof(double), typeof(NumericalTextBox), new FrameworkPropertyMetadata(double.NegativeInfinity, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, MinimumValueProperty_PropertyChanged));
         public double ValueMinimum
         {
             get { return GetValueMinimum(); }
@@ -121,7 +122,7 @@ namespace StokesUI.Interface
             {
                 return Application.Current.Dispatcher.Invoke(() => GetValueMinimum());
             }
-            return (double)GetValue(MinimumValueProperty);
+            return (double)GetValue(ValueMinimumProperty);
         }
 
         private void SetValueMinimum(double NewValueInput)
@@ -131,7 +132,7 @@ namespace StokesUI.Interface
                 Application.Current.Dispatcher.Invoke(() => SetValueMinimum(NewValueInput));
                 return;
             }
-            SetValue(MinimumValueProperty, NewValueInput);
+            SetValue(ValueMinimumProperty, NewValueInput);
 
             // Raising the minimum pulls the current value up with it. For example, Value -400 with
             // a new minimum of -360 becomes -360.
