@@ -1858,7 +1858,9 @@ namespace StokesUI.DataConnection
         private void MotorShutDown()
         {
             // Not guarded against an already-running shutdown. Calling it again simply restarts
-            // the 0.5 s delay.
+            // the 0.5 s delay. A spin-up still running is stopped with its deferred measurement.
+            MotorStartUpTimer.Enabled = false;
+            MotorStartupFunction = null;
             MotorStatus = MotorState.SpinDown;
 
             MotorShutdownTimer.AutoReset = false;
@@ -2382,31 +2384,31 @@ namespace StokesUI.DataConnection
 
         public bool SetHallMode(HallMode NewMode)
         {
+            bool Success;
             switch (NewMode)
             {
                 case HallMode.H0_pos:
                     // The wire codes are 0 = H0+, 1 = H1+, 2 = H0-, 3 = H1-. This order differs
                     // from the enum's case order.
-                    SetHallMode(0);
+                    Success = SetHallMode(0);
                     break;
                 case HallMode.H1_pos:
-                    SetHallMode(1);
+                    Success = SetHallMode(1);
                     break;
                 case HallMode.H0_neg:
-                    SetHallMode(2);
+                    Success = SetHallMode(2);
                     break;
                 case HallMode.H1_neg:
-                    SetHallMode(3);
+                    Success = SetHallMode(3);
                     break;
                 // Unassigned is not sent, so SetGetHallMode never queries in that case.
                 case HallMode.Unassigned:
                 default:
-                    // Known modes return true whether or not the send succeeded, because the send
-                    // result is discarded.
+                    // Known modes return the result of the send.
                     return false;
             }
 
-            return true;
+            return Success;
         }
         public bool SetHallMode(int mod)
         {
@@ -2496,35 +2498,42 @@ namespace StokesUI.DataConnection
 
             // This is a fixed handshake: command, count, then one line per entry. Each step reads
             // exactly the number of device reply lines shown here. A missing reply blocks in
-            // ReadLine, depending on the port's read timeout.
-            SerialCOM.WriteLine(":CONF:WAVC");  // For Calibration
-            Thread.Sleep(20);
-            string result = SerialCOM.SerialConnection.ReadLine();
-            SerialCOM.WriteLine(send.Count.ToString());
-            Thread.Sleep(20);
-            result = SerialCOM.SerialConnection.ReadLine();
-            Thread.Sleep(20);
-            result = SerialCOM.SerialConnection.ReadLine();
-
-            for (int ii = 0; ii < send.Count; ii++)
+            // ReadLine until the port's read timeout.
+            try
             {
-                // Wavelength is sent with one decimal and the other fields with six. For example,
-                // 532 becomes "532.0".
-                string val = send[ii].Wavelength.ToString("F1") + ","
-                        + send[ii].Angle.ToString("F6") + ","
-                        + send[ii].Retardance.ToString("F6") + ","
-                        + send[ii].PolarizationLeakage.ToString("F6") + ","
-                        + send[ii].DCOffset.ToString("F6") + "\n";
-                SerialCOM.WriteLine(val);
+                SerialCOM.WriteLine(":CONF:WAVC");  // For Calibration
+                Thread.Sleep(20);
+                string result = SerialCOM.SerialConnection.ReadLine();
+                SerialCOM.WriteLine(send.Count.ToString());
+                Thread.Sleep(20);
+                result = SerialCOM.SerialConnection.ReadLine();
+                Thread.Sleep(20);
+                result = SerialCOM.SerialConnection.ReadLine();
+
+                for (int ii = 0; ii < send.Count; ii++)
+                {
+                    // Wavelength is sent with one decimal and the other fields with six. For example,
+                    // 532 becomes "532.0".
+                    string val = send[ii].Wavelength.ToString("F1") + ","
+                            + send[ii].Angle.ToString("F6") + ","
+                            + send[ii].Retardance.ToString("F6") + ","
+                            + send[ii].PolarizationLeakage.ToString("F6") + ","
+                            + send[ii].DCOffset.ToString("F6") + "\n";
+                    SerialCOM.WriteLine(val);
+                    Thread.Sleep(20);
+                    result = SerialCOM.SerialConnection.ReadLine();
+                }
+
                 Thread.Sleep(20);
                 result = SerialCOM.SerialConnection.ReadLine();
             }
+            catch (Exception ex)
+            {
+                // A missing reply times out here; the error is shown and the worker resumes.
+                MessageBox.Show(String.Format("Exception: {0}; {1}", ex.Message, ex.Source), "Error!");
+            }
 
-            Thread.Sleep(20);
-            result = SerialCOM.SerialConnection.ReadLine();
-
-            // The worker resumes only after the whole handshake. An exception above leaves it
-            // paused.
+            // The worker resumes after the handshake, whether or not it completed.
             SerialCOM.IsPaused = false;
             // The table is read back once the reader runs again, so WavelengthCalibration and
             // every window show what the device now holds.
@@ -2678,12 +2687,17 @@ namespace StokesUI.DataConnection
         /// </summary>
         public void Dispose()
         {
-            // Close detaches the static data handler before the worker is disposed.
+            // Close detaches the static data handler before the worker is disposed; a port that
+            // never opened or dropped is detached here.
             if (SerialCOM.IsOpen)
             {
                 // Closes the port if it is still open
                 Close();
             }
+            SerialBackgroundWorker.SerialDataReceived -= DataReceived;
+            SamplingTimeoutTimer.Dispose();
+            MotorStartUpTimer.Dispose();
+            MotorShutdownTimer.Dispose();
 
             SerialCOM.Dispose();
         }
@@ -2770,12 +2784,10 @@ namespace StokesUI.DataConnection
             Success = Success && SetHallMode(HallMode.H0_pos);
 
             Thread.Sleep(10);
-            // This assignment replaces the combined result, so the earlier setup steps do not
-            // affect the return value. Only the theta retarder query decides it.
-            Success = GetThetaOffset();
+            Success = Success && GetThetaOffset();
 
             Thread.Sleep(10);
-            Success = GetThetaRetarder();
+            Success = Success && GetThetaRetarder();
 
             return Success;
         }

@@ -301,9 +301,9 @@ namespace StokesUI.DataConnection
 
         private void SerialBackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // A read may still be outstanding when the worker stops, so the flag is reset here so
-            // that a later resume is able to start a read.
-            AsyncReadBusy = false;
+            // A read still outstanding on an open port (a pause) clears the flag itself when it
+            // completes, so a resume starts no second read; on a closed port none is left.
+            if (!SerialConnection.IsOpen) AsyncReadBusy = false;
             if (e.Error != null)
             {
                 // Rethrown on the thread that raised RunWorkerCompleted, so an exception from
@@ -312,20 +312,22 @@ namespace StokesUI.DataConnection
             }
             if (Pausing)
             {
+                Pausing = false;
                 PausedEventHandler H = Paused;
                 if (H != null)
                 {
                     H(this);
                 }
             }
-            // Closing waits for the worker to stop so the port is not closed under a running loop;
-            // Close also closes it directly, so IsOpen may already be false here.
+            // Close closes the port directly, so a port open here was reopened (a new PortName)
+            // while this worker stopped, and reading starts again on it.
             if (NeedToClose)
             {
                 NeedToClose = false;
                 if (SerialConnection.IsOpen)
                 {
-                    CloseConnection();
+                    AsyncReadBusy = false;
+                    SerialWorker.RunWorkerAsync();
                 }
                 ClosedEventHandler H = Closed;
                 if (H != null)

@@ -78,6 +78,7 @@ namespace StokesUI.Interface
                     SerialCOM.COMPort = Properties.Settings.Default.DefaultCOMPort;
                     SerialCOM.Open();
                     SettingsView.RequestDataFromSerialCOM();
+                    SettingsView.RequestCalibrationTable();
                 }
                 
             }
