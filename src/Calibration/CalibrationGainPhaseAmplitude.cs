@@ -328,6 +328,12 @@ namespace StokesUI.Calibration
         public override void Cancel()
         {
             SerialCOM.PropertyChanged -= SerialCOM_PropertyChanged;
+            SerialCOM.NewFrequencyComponentReceived -= SerialCOM_NewFrequencyComponentReceived;
+            // The motor is refused while sampling, so a running sweep is stopped first.
+            if (SerialCOM.IsSampling)
+            {
+                SerialCOM.StopSamples();
+            }
             SerialCOM.SetMotorOff();
             if (Status != CalibrationStatus.Collected)
             {
@@ -669,6 +675,7 @@ namespace StokesUI.Calibration
             {
                 Console.WriteLine("Calibration could not open file for saving: " + Filename);
                 Console.WriteLine(e.ToString());
+                MessageBox.Show("Calibration data could not be saved.", "Error saving calibration", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -683,7 +690,7 @@ namespace StokesUI.Calibration
                         HasHeaderRecord = false
                     };
                     
-                    using (var csv = new CsvReader(reader))
+                    using (var csv = new CsvReader(reader, config))
                     {
                         List<GainPhaseDataSet> LoadedData = new List<GainPhaseDataSet>();
                         // Each field read is chained through res, so the first missing or
@@ -809,6 +816,7 @@ namespace StokesUI.Calibration
             {
                 Console.WriteLine("Calibration could not open file for loading: " + Filename);
                 Console.WriteLine(e.ToString());
+                MessageBox.Show("Calibration data could not be loaded.", "Error loading calibration", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 

@@ -744,6 +744,7 @@ namespace StokesUI.Calibration
             {
                 System.Console.WriteLine("Calibration could not open file for saving: " + Filename);
                 System.Console.WriteLine(E.ToString());
+                MessageBox.Show("Calibration data could not be saved.", "Error saving calibration", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -901,6 +902,7 @@ namespace StokesUI.Calibration
             {
                 System.Console.WriteLine("Calibration could not open file for loading: " + Filename);
                 System.Console.WriteLine(E.ToString());
+                MessageBox.Show("Calibration data could not be loaded.", "Error loading calibration", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
     }

@@ -286,6 +286,12 @@ namespace StokesUI.Calibration
         {
             // Cleanup from collection
             SerialCOM.PropertyChanged -= new System.ComponentModel.PropertyChangedEventHandler(this.SerialCOM_PropertyChanged);
+            SerialCOM.NewFrequencyComponentReceived -= new PolSNAPDataConnection.NewFrequencyComponentEventHandler(SerialCOM_NewFrequencyComponentReceived);
+            // The motor is refused while sampling, so a running request is stopped first.
+            if (SerialCOM.IsSampling)
+            {
+                SerialCOM.StopSamples();
+            }
             SerialCOM.SetMotorOff();
 
             // A routine that already has a result keeps its Collected status when a collection is
@@ -742,10 +748,11 @@ namespace StokesUI.Calibration
             }
             catch (Exception Ex)
             {
-                // Failures to open or write are reported only to the console. The user sees no
-                // message and any rows already written stay in the file.
+                // Failures to open or write are shown to the user; any rows already written stay
+                // in the file.
                 Console.WriteLine("Calibration could not open file for saving: " + Filename);
                 Console.WriteLine(Ex.ToString());
+                MessageBox.Show("Calibration data could not be saved.", "Error saving calibration", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -888,9 +895,10 @@ namespace StokesUI.Calibration
              }
             catch (Exception Ex)
             {
-                // Load failures are reported only to the console, and the current data is kept.
+                // Load failures are shown to the user, and the current data is kept.
                 Console.WriteLine("Calibration could not open file for loading: " + Filename);
                 Console.WriteLine(Ex.ToString());
+                MessageBox.Show("Calibration data could not be loaded.", "Error loading calibration", MessageBoxButton.OK, MessageBoxImage.Error);
             }            
         }
 

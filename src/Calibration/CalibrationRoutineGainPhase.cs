@@ -231,9 +231,14 @@ namespace StokesUI.Calibration
         {
             //turn off transmission to the US box, etc
             SerialCOM.PropertyChanged -= SerialCOM_PropertyChanged;
+            SerialCOM.NewFrequencyComponentReceived -= SerialCOM_NewFrequencyComponentReceived;
             // The handler is detached first so readings arriving after cancel cannot restart the
             // gain loop. A completed calibration keeps its Collected state so Apply and Save stay
-            // available.
+            // available. The motor is refused while sampling, so a running request is stopped.
+            if (SerialCOM.IsSampling)
+            {
+                SerialCOM.StopSamples();
+            }
             SerialCOM.SetMotorOff();
             if (Status != CalibrationStatus.Collected)
             {
@@ -563,6 +568,7 @@ namespace StokesUI.Calibration
             {
                 Console.WriteLine("Calibration could not open file for saving: " + Filename);
                 Console.WriteLine(e.ToString());
+                MessageBox.Show("Calibration data could not be saved.", "Error saving calibration", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
         public override void Load(string Filename)
@@ -620,6 +626,7 @@ namespace StokesUI.Calibration
             {
                 Console.WriteLine("Calibration could not open file for loading: " + Filename);
                 Console.WriteLine(e.ToString());
+                MessageBox.Show("Calibration data could not be loaded.", "Error loading calibration", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
     }

@@ -118,10 +118,10 @@ namespace StokesUI.Calibration
       H1UpperSetPoint = H1ValueMax - upper * H1Range;
       H1LowerSetPoint = H1ValueMin + lower * H1Range;
 
-      OutputParameterCollection["H0+"] = H1UpperSetPoint;
-      OutputParameterCollection["H0-"] = H1LowerSetPoint;
-      OutputParameterCollection["H1+"] = H0UpperSetPoint;
-      OutputParameterCollection["H1-"] = H0LowerSetPoint;
+      OutputParameterCollection["H0+"] = H0UpperSetPoint;
+      OutputParameterCollection["H0-"] = H0LowerSetPoint;
+      OutputParameterCollection["H1+"] = H1UpperSetPoint;
+      OutputParameterCollection["H1-"] = H1LowerSetPoint;
 
     }
 
@@ -290,10 +290,12 @@ namespace StokesUI.Calibration
           {
             CSV.WriteField(H0Value[i]);
           }
+          CSV.NextRecord();
           for (int i = 0; i < H1Value.Count; i++)
           {
             CSV.WriteField(H1Value[i]);
           }
+          CSV.NextRecord();
 
           CSV.Dispose();
         }
@@ -302,6 +304,7 @@ namespace StokesUI.Calibration
       {
         Console.WriteLine("Calibration could not open file for saving: " + Filename);
         Console.WriteLine(E.ToString());
+        MessageBox.Show("Calibration data could not be saved.", "Error saving calibration", MessageBoxButton.OK, MessageBoxImage.Error);
       }
     }
 
@@ -317,7 +320,7 @@ namespace StokesUI.Calibration
         {
           var config = new CsvHelper.Configuration.Configuration();
           config.HasHeaderRecord = false;
-          CsvReader CSV = new CsvReader(Input);
+          CsvReader CSV = new CsvReader(Input, config);
 
           bool OK = CSV.Read();
 
@@ -325,7 +328,6 @@ namespace StokesUI.Calibration
           {
             OK = true;
 
-            CSV.Read();
             double H0ValueMin = 0, H0ValueMax = 0, H1ValueMin = 0, H1ValueMax = 0, H0Range = 0, H1Range = 0;
             double H0UpperSetPoint = 0, H0LowerSetPoint = 0, H1UpperSetPoint = 0, H1LowerSetPoint = 0;
 
@@ -360,7 +362,7 @@ namespace StokesUI.Calibration
                 OK = !CSV.Context.Record.All(string.IsNullOrEmpty);
                 if (OK)
                 {
-                  var records = CSV.GetRecords(typeof(double)).Cast<double>().ToList();
+                  var records = CSV.Context.Record.Select(double.Parse).ToList();
                   H0Value = CreateVector.DenseOfArray(records.ToArray());
                 }
               }
@@ -370,7 +372,7 @@ namespace StokesUI.Calibration
                 OK = !CSV.Context.Record.All(string.IsNullOrEmpty);
                 if (OK)
                 {
-                  var records = CSV.GetRecords(typeof(double)).Cast<double>().ToList();
+                  var records = CSV.Context.Record.Select(double.Parse).ToList();
                   H1Value = CreateVector.DenseOfArray(records.ToArray());
                 }
               }
@@ -391,6 +393,7 @@ namespace StokesUI.Calibration
       {
         Console.WriteLine("Calibration could not open file for loading: " + Filename);
         Console.WriteLine(E.ToString());
+        MessageBox.Show("Calibration data could not be loaded.", "Error loading calibration", MessageBoxButton.OK, MessageBoxImage.Error);
       }
     }
   }

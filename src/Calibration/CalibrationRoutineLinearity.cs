@@ -135,6 +135,12 @@ namespace StokesUI.Calibration
     public override void Cancel()
     {
       SerialCOM.PropertyChanged -= SerialCOM_PropertyChanged;
+      SerialCOM.NewFrequencyComponentReceived -= SerialCOM_NewFrequencyComponentReceived;
+      // The motor is refused while sampling, so a running sweep is stopped first.
+      if (SerialCOM.IsSampling)
+      {
+        SerialCOM.StopSamples();
+      }
       SerialCOM.SetMotorOff();
       if (Status != CalibrationStatus.Collected)
       {
@@ -485,6 +491,7 @@ namespace StokesUI.Calibration
       {
         Console.WriteLine("Calibration could not open file for saving: " + Filename);
         Console.WriteLine(E.ToString());
+        MessageBox.Show("Calibration data could not be saved.", "Error saving calibration", MessageBoxButton.OK, MessageBoxImage.Error);
       }
     }
 
@@ -496,7 +503,7 @@ namespace StokesUI.Calibration
         {
           var config = new CsvHelper.Configuration.Configuration();
           config.HasHeaderRecord = false;
-          CsvReader CSV = new CsvReader(Input);
+          CsvReader CSV = new CsvReader(Input, config);
 
           CSV.Dispose();
         }
@@ -505,6 +512,7 @@ namespace StokesUI.Calibration
       {
         Console.WriteLine("Calibration could not open file for loading: " + Filename);
         Console.WriteLine(E.ToString());
+        MessageBox.Show("Calibration data could not be loaded.", "Error loading calibration", MessageBoxButton.OK, MessageBoxImage.Error);
       }
     }
   }

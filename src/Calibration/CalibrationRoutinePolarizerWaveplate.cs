@@ -684,6 +684,8 @@ namespace StokesUI.Calibration
                 int AdditionalSamples = NumberOfSamplesToCollectPerBatch - NumberOfSamplesCollectedInBatch;
                 if (Status == CalibrationStatus.CollectingGood && AdditionalSamples > 0)
                 {
+                    // The run count restarts so that the run ends after the samples asked for.
+                    CurrentSamplesCollectedInRun = SamplesToCollectPerBatch - AdditionalSamples;
                     SerialCOM.GetFrequencyGainCorrectedComponent(AdditionalSamples);
                 }
                 else
@@ -724,7 +726,7 @@ namespace StokesUI.Calibration
         /// <summary>
         /// The file has a header row followed by one row per recorded sample, with columns in DC,
         /// Sin2F, Cos2F, Sin4F, Cos4F order. Nothing is written when no data has been recorded.
-        /// Errors are only logged to the console.
+        /// Errors are shown to the user.
         /// </summary>
         public override void Save(string Filename)
         {
@@ -757,6 +759,7 @@ namespace StokesUI.Calibration
                 {
                     Console.WriteLine("Calibration could not open file for saving: " + Filename);
                     Console.WriteLine(Ex.ToString());
+                    MessageBox.Show("Calibration data could not be saved.", "Error saving calibration", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }
@@ -769,7 +772,7 @@ namespace StokesUI.Calibration
                 {
                     Configuration Config = new Configuration();
                     Config.HasHeaderRecord = false;
-                    CsvReader Csv = new CsvReader(Reader);
+                    CsvReader Csv = new CsvReader(Reader, Config);
                     List<FrequencyComponentVector> LoadedData = new List<FrequencyComponentVector>();
                     while (Csv.Read())
                     {
@@ -825,6 +828,7 @@ namespace StokesUI.Calibration
             {
                 Console.WriteLine("Calibration could not open file for loading: " + Filename);
                 Console.WriteLine(Ex.ToString());
+                MessageBox.Show("Calibration data could not be loaded.", "Error loading calibration", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 

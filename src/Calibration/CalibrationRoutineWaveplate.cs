@@ -591,6 +591,7 @@ namespace StokesUI.Calibration
             {
                 Console.WriteLine("Calibration could not open file for saving: " + Filename);
                 Console.WriteLine(e.ToString());
+                System.Windows.MessageBox.Show("Calibration data could not be saved.", "Error saving calibration", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
             }
         }
 
@@ -687,6 +688,7 @@ namespace StokesUI.Calibration
             {
                 Console.WriteLine("Calibration could not open file for loading: " + Filename);
                 Console.WriteLine(e.ToString());
+                System.Windows.MessageBox.Show("Calibration data could not be loaded.", "Error loading calibration", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
             }
         }
 
