@@ -2404,10 +2404,10 @@ namespace StokesUI.DataConnection
                 // Unassigned is not sent, so SetGetHallMode never queries in that case.
                 case HallMode.Unassigned:
                 default:
-                    // Known modes return the result of the send.
                     return false;
             }
 
+            // Known modes return the result of the send.
             return Success;
         }
         public bool SetHallMode(int mod)

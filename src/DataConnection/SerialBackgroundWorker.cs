@@ -326,8 +326,7 @@ namespace StokesUI.DataConnection
                 NeedToClose = false;
                 if (SerialConnection.IsOpen)
                 {
-                    AsyncReadBusy = false;
-                    SerialWorker.RunWorkerAsync();
+                    Open();
                 }
                 ClosedEventHandler H = Closed;
                 if (H != null)

@@ -120,9 +120,9 @@ namespace StokesUI.Interface
         public void ClearWaveform()
         {
             List<string > Keys = WaveformLineSeries.Keys.ToList();
-            for (int i = 0; i < Keys.Count; i++)
+            lock (SyncRoot)
             {
-                lock (SyncRoot)
+                for (int i = 0; i < Keys.Count; i++)
                 {
                     WaveformLineSeries[Keys[i]].Points.Clear();
                 }
@@ -132,9 +132,9 @@ namespace StokesUI.Interface
         public void ClearHorizontal()
         {
             List<string> Keys = HorizontalLineSeries.Keys.ToList();
-            for (int i = 0; i < Keys.Count; i++)
+            lock (SyncRoot)
             {
-                lock (SyncRoot)
+                for (int i = 0; i < Keys.Count; i++)
                 {
                     HorizontalLineSeries[Keys[i]].Points.Clear();
                 }
@@ -144,9 +144,9 @@ namespace StokesUI.Interface
         public void ClearVertical()
         {
             List<string> Keys = VerticalLineSeries.Keys.ToList();
-            for (int i = 0; i < Keys.Count; i++)
+            lock (SyncRoot)
             {
-                lock (SyncRoot)
+                for (int i = 0; i < Keys.Count; i++)
                 {
                     VerticalLineSeries[Keys[i]].Points.Clear();
                 }
@@ -238,11 +238,11 @@ namespace StokesUI.Interface
         /// </summary>
         public void WaveformAdd(string Key, double[] XAxisValues, double[] YAxisValues)
         {
-            for (int i = 0; i < XAxisValues.Length; i++)
+            lock (SyncRoot)
             {
-                DataPoint dataPoint = new DataPoint(XAxisValues[i], YAxisValues[i]);
-                lock (SyncRoot)
+                for (int i = 0; i < XAxisValues.Length; i++)
                 {
+                    DataPoint dataPoint = new DataPoint(XAxisValues[i], YAxisValues[i]);
                     WaveformLineSeries[Key].Points.Add(dataPoint);
                 }
             }

@@ -710,8 +710,7 @@ namespace StokesUI.viewModels
          CurrentDOP = Math.Pow((Math.Pow(s.Q, 2) + Math.Pow(s.U, 2) + Math.Pow(s.V, 2)), 0.5) / s.I;
          CurrentDOLP = Math.Pow((Math.Pow(s.Q, 2) + Math.Pow(s.U, 2)), 0.5) / s.I;
          CurrentDOCP = Math.Abs(s.V) / s.I;
-         // Atan2 keeps the quadrant, so Orientation covers −π/2..π/2.
-         CurrentOrientation = 0.5 * Math.Atan2(s.U, s.Q);
+         CurrentOrientation = s.Orientation;
          CurrentEllipticity = s.V / (s.I + Math.Pow((Math.Pow(s.Q, 2) + Math.Pow(s.U, 2)), 0.5));
          CurrentEccentricity = Math.Pow((1 - Math.Pow((s.V / (s.I + Math.Pow((Math.Pow(s.Q, 2) + Math.Pow(s.U, 2)), 0.5))), 2)), 0.5);
 
@@ -759,7 +758,7 @@ namespace StokesUI.viewModels
             DoP.Add(Math.Pow((Math.Pow(v.Q, 2) + Math.Pow(v.U, 2) + Math.Pow(v.V, 2)), 0.5) / v.I);
             DoLP.Add(Math.Pow((Math.Pow(v.Q, 2) + Math.Pow(v.U, 2)), 0.5) / v.I);
             DoCP.Add(Math.Abs(v.V) / v.I);
-            Orientation.Add(0.5 * Math.Atan2(v.U, v.Q));
+            Orientation.Add(v.Orientation);
             Ellipticity.Add(v.V / (v.I + Math.Pow((Math.Pow(v.Q, 2) + Math.Pow(v.U, 2)), 0.5)));
             Eccentricity.Add(Math.Pow((1 - Math.Pow((v.V / (v.I + Math.Pow((Math.Pow(v.Q, 2) + Math.Pow(v.U, 2)), 0.5))), 2)), 0.5));
          }
