@@ -57,7 +57,6 @@ namespace StokesUI.Calibration
             Status = CalibrationStatus.Uncollected;
             this.SerialCOM = SerialCOM;
 
-            ObservableDictionary<string, double> NewInputs = new ObservableDictionary<string, double>();
             OnPropertyChangeKeyValue OnPropertyChangeKeyValueSamplesToAverage = new OnPropertyChangeKeyValue("Average over", DefaultSamplesToAverage, "F0");
             OnPropertyChangeKeyValue OnPropertyChangeKeyValueHighSetPoint = new OnPropertyChangeKeyValue("High limit", DefaultHighSetPoint, "F4");
             OnPropertyChangeKeyValue OnPropertyChangeKeyValueLowSetPoint = new OnPropertyChangeKeyValue("Low limit", DefaultLowSetPoint, "F4");
@@ -309,7 +308,7 @@ namespace StokesUI.Calibration
 
                 // This linear-only fit returns results that are not used afterwards. The nonlinear
                 // fit below starts again from the polynomial seed, not from this result.
-                var MinimizerResultLinear = OptSolver.fmin(ErrorFunctionLinear, (Vector<double>)InitialGuessLinear);
+                var MinimizerResultLinear = OptSolver.fmin(ErrorFunctionLinear, InitialGuessLinear);
 
                 // A new optimiser instance is created for the second minimisation rather than
                 // reusing the first.
@@ -326,7 +325,7 @@ namespace StokesUI.Calibration
                 Vector<double> InitialGuess = Vector<double>.Build.DenseOfArray(new double[] { DCOffset, nAmplitude2FCoef[1], nAmplitude2FCoef[2], nAmplitude4FCoef[1], nAmplitude4FCoef[2], NonlinearParameters[0], NonlinearParameters[1] });
                 Func<Vector<double>, double> ErrorFunction = (Vector<double> Parameters) => ErrorFunctionAmplitudeNonlinear(Parameters, GainVector, DCVector, Power2FVector, Power4FVector);
 
-                var MinimizerResult = OptSolver.fmin(ErrorFunction, (Vector<double>)InitialGuess);
+                var MinimizerResult = OptSolver.fmin(ErrorFunction, InitialGuess);
 
                 Vector<double> Parms2F = Vector<double>.Build.DenseOfArray(new double[] { MinimizerResult.Result[0], MinimizerResult.Result[1], MinimizerResult.Result[2] });
                 Vector<double> Parms4F = Vector<double>.Build.DenseOfArray(new double[] { MinimizerResult.Result[0], MinimizerResult.Result[3], MinimizerResult.Result[4] });
@@ -577,7 +576,7 @@ namespace StokesUI.Calibration
             double MeanDC = Temp_DCVector.Average();
             // This is the root of the summed squared deviations, not divided by the sample count.
             // Its value grows with the number of samples, so it is not a standard deviation.
-            double StdDCx = (Temp_DCVector - MeanDC).L2Norm();
+            double StdDC = (Temp_DCVector - MeanDC).L2Norm();
 
             double MeanPower2FCos = Temp_Power2FCos.Average();
             double StdPower2FCos = (Temp_Power2FCos - MeanPower2FCos).L2Norm();
@@ -612,7 +611,7 @@ namespace StokesUI.Calibration
                 Gain = CurrentGain,
                 IntensityHigh = MeanIntensityHigh,
                 DCMean = MeanDC,
-                DCSTD = StdDCx,
+                DCSTD = StdDC,
                 Cos2FMean = MeanPower2FCos,
                 Cos2FSTD = StdPower2FCos,
                 Sin2FMean = MeanPower2FSin,
@@ -658,7 +657,7 @@ namespace StokesUI.Calibration
 
             StatusText = "Gain:" + CurrentGain.ToString()
                 + " Intensity high: " + MeanIntensityHigh.ToString("F4")
-                + "\nDC mean: " + MeanDC.ToString("F4") + " STD: " + StdDCx.ToString("F4")
+                + "\nDC mean: " + MeanDC.ToString("F4") + " STD: " + StdDC.ToString("F4")
                 + "\nPower 2F mean: " + Power2F.ToString("F4") + " STD: " + Power2FSTD.ToString("F4")
                 + "\nAngle 2F mean: " + Angle2F.ToString("F4") + "rad"
                 + "\nPower 4F mean: " + Power4F.ToString("F4") + " STD: " + Power4FSTD.ToString("F4")

@@ -11,7 +11,6 @@ using CsvHelper;
 
 using StokesUI.Interface;
 using StokesUI.DataConnection;
-using StokesUI.Utilities;
 
 namespace StokesUI.Calibration
 {
@@ -98,8 +97,6 @@ namespace StokesUI.Calibration
             this.SerialCOM = SerialCOM;
 
             // Set default input and output parameters as part of the initialization of this class
-            ObservableDictionary<string, double> DefaultItems = new ObservableDictionary<string, double>();
-
             // Input parameters - set when collecting, displayed in the GUI in table of collection parameters
             OnPropertyChangeKeyValue KeyValue1 = new OnPropertyChangeKeyValue("Average over", DefaultSamplesToAverage, "F0");
             OnPropertyChangeKeyValue KeyValue2 = new OnPropertyChangeKeyValue("High limit", DefaultHighSetPoint, "F4");
@@ -768,7 +765,7 @@ namespace StokesUI.Calibration
                     CsvHelper.CsvReader csv = new CsvReader(Reader, config);
 
                     // Read all records into list
-                    List<GainPhaseDataSet> TestObjects = new List<GainPhaseDataSet>();
+                    List<GainPhaseDataSet> LoadedData = new List<GainPhaseDataSet>();
 
                     while (csv.Read())
                     {
@@ -876,14 +873,14 @@ namespace StokesUI.Calibration
 
                         if (AllGood)
                         {
-                            TestObjects.Add(NewDataSet);
+                            LoadedData.Add(NewDataSet);
                         }
                     }
 
                     // validate load by checking for all the data in the file and also more than 10 samples
-                    if(TestObjects.Count > 10)
+                    if(LoadedData.Count > 10)
                     {
-                        AllCollectedData = TestObjects;
+                        AllCollectedData = LoadedData;
                         // A loaded set is treated like a paused collection, so it can be extended
                         // by collecting more or fitted with Apply.
                         this.Status = CalibrationStatus.WaitingDuringCollecting;

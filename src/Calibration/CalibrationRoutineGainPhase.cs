@@ -55,7 +55,6 @@ namespace StokesUI.Calibration
             Name = "Phase lag with gain";
             Status = CalibrationStatus.Uncollected;
             this.SerialCOM = SerialCOM;
-            StokesUI.Utilities.ObservableDictionary<string, double> SummaryData = new Utilities.ObservableDictionary<string, double>();
 
             OnPropertyChangeKeyValue Samples = new OnPropertyChangeKeyValue("Average over", DefaultSamplesToAverage, "F0");
             OnPropertyChangeKeyValue HighSetpoint = new OnPropertyChangeKeyValue("High limit", DefaultHighSetPoint, "F4");

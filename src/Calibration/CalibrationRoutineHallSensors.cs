@@ -43,8 +43,6 @@ namespace StokesUI.Calibration
       Status = CalibrationStatus.Uncollected;
       this.SerialCOM = SerialCOM;
 
-      StokesUI.Utilities.ObservableDictionary<string, double> P = new StokesUI.Utilities.ObservableDictionary<string, double>();
-
       OnPropertyChangeKeyValue InputParameter1 = new OnPropertyChangeKeyValue("Hall upper level", CalibrationRoutineHallSensors.DefaultHighLevel);
       OnPropertyChangeKeyValue InputParameter2 = new OnPropertyChangeKeyValue("Hall lower level", CalibrationRoutineHallSensors.DefaultLowLevel);
 

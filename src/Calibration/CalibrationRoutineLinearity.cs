@@ -58,8 +58,6 @@ namespace StokesUI.Calibration
       Status = CalibrationStatus.Uncollected;
       this.SerialCOM = SerialCOM;
 
-      StokesUI.Utilities.ObservableDictionary<string, double> P = new StokesUI.Utilities.ObservableDictionary<string, double>();
-
       OnPropertyChangeKeyValue InputParameter1 = new OnPropertyChangeKeyValue("Wavelength", DefaultWavelength, "F0");
       OnPropertyChangeKeyValue InputParameter2 = new OnPropertyChangeKeyValue("Average over", DefaultSamplesToAverage, "F0");
       OnPropertyChangeKeyValue InputParameter3 = new OnPropertyChangeKeyValue("High limit", DefaultHighSetPoint, "F4");
@@ -375,7 +373,7 @@ namespace StokesUI.Calibration
       double Power4FSTD = Math.Sqrt(Cos4FSTD * Cos4FSTD + Sin4FSTD * Sin4FSTD);
       double Angle4FMean = Math.Atan2(Sin4FMean, Cos4FMean);
       double IntensityHighMean = IntensityHighData.Average();
-      GainPhaseDataSet Pair = new GainPhaseDataSet() { Gain = CurrentGain, IntensityHigh = IntensityHighMean, DCMean = DCMean, DCSTD = DCSTD, Cos2FMean = Cos2FMean, Cos2FSTD = Cos2FSTD, Sin2FMean = Sin2FMean, Sin2FSTD = Sin2FSTD, Power2FMean = Power2FMean, Power2FSTD = Power2FSTD, Angle2FMean = Angle2FMean, Cos4FMean = Cos4FMean, Cos4FSTD = Cos4FSTD, Sin4FMean = Sin4FMean, Sin4FSTD = Sin4FSTD, Power4FMean = Power4FMean, Power4FSTD = Power4FSTD, Angle4FMean = Angle4FMean };
+      GainPhaseDataSet NewDataSet = new GainPhaseDataSet() { Gain = CurrentGain, IntensityHigh = IntensityHighMean, DCMean = DCMean, DCSTD = DCSTD, Cos2FMean = Cos2FMean, Cos2FSTD = Cos2FSTD, Sin2FMean = Sin2FMean, Sin2FSTD = Sin2FSTD, Power2FMean = Power2FMean, Power2FSTD = Power2FSTD, Angle2FMean = Angle2FMean, Cos4FMean = Cos4FMean, Cos4FSTD = Cos4FSTD, Sin4FMean = Sin4FMean, Sin4FSTD = Sin4FSTD, Power4FMean = Power4FMean, Power4FSTD = Power4FSTD, Angle4FMean = Angle4FMean };
 
       bool Continue = true;
       string Message = "";
@@ -389,7 +387,7 @@ namespace StokesUI.Calibration
       }
       else if (IntensityHighMean < HighLimit)
       {
-        AllCollectedData.Add(Pair);
+        AllCollectedData.Add(NewDataSet);
 
         CurrentGain += GainStep;
 

@@ -67,8 +67,6 @@ namespace StokesUI.Calibration
 
             this.SerialCOM = SerialCOM;
 
-            ObservableDictionary<string, double> Dict = new ObservableDictionary<string, double>();
-
             OnPropertyChangeKeyValue Wavelength = new OnPropertyChangeKeyValue("Wavelength", DefaultWavelength, "F0");
             OnPropertyChangeKeyValue SampleMeanCount = new OnPropertyChangeKeyValue("Samples", DefaultSamplesToAverage, "F0");
             OnPropertyChangeKeyValue HighSetPoint = new OnPropertyChangeKeyValue("High setpoint", DefaultHighSetPoint, "F0");
@@ -551,19 +549,19 @@ namespace StokesUI.Calibration
                 SerialCOM.NewIvPVectorReceived += SerialCOM_NewIvPVectorReceivedAutoGain;
                 // The high setpoint is clamped to 100–3500. Any clamped value is written back so
                 // the input field shows what was actually sent. For example, 5000 becomes 3500.
-                int SETHIGH = (int)InputParameterCollection["High setpoint"];
-                if (SETHIGH > 3500)
+                int HighSetPoint = (int)InputParameterCollection["High setpoint"];
+                if (HighSetPoint > 3500)
                 {
-                    SETHIGH = 3500;
-                    InputParameterCollection["High setpoint"] = SETHIGH;
+                    HighSetPoint = 3500;
+                    InputParameterCollection["High setpoint"] = HighSetPoint;
                 }
-                if (SETHIGH < 100)
+                if (HighSetPoint < 100)
                 {
-                    SETHIGH = 100;
-                    InputParameterCollection["High setpoint"] = SETHIGH;
+                    HighSetPoint = 100;
+                    InputParameterCollection["High setpoint"] = HighSetPoint;
                 }
 
-                SerialCOM.RunDetectorGainAuto(SETHIGH);
+                SerialCOM.RunDetectorGainAuto(HighSetPoint);
             }
             else
             {

@@ -74,9 +74,9 @@ namespace StokesUI.Calibration
             InputParameterCollection.Add(InputParameter2);
             InputParameterCollection.Add(InputParameter3);
 
-            OnPropertyChangeKeyValue OutputParameter1 = new OnPropertyChangeKeyValue("Power DC", (double)0, "F6");
-            OnPropertyChangeKeyValue OutputParameter2 = new OnPropertyChangeKeyValue("Power 2F", (double)0, "F6");
-            OnPropertyChangeKeyValue OutputParameter3 = new OnPropertyChangeKeyValue("Power 4F", (double)0, "F6");
+            OnPropertyChangeKeyValue OutputParameter1 = new OnPropertyChangeKeyValue("Power DC", 0, "F6");
+            OnPropertyChangeKeyValue OutputParameter2 = new OnPropertyChangeKeyValue("Power 2F", 0, "F6");
+            OnPropertyChangeKeyValue OutputParameter3 = new OnPropertyChangeKeyValue("Power 4F", 0, "F6");
 
             OutputParameterCollection.Add(OutputParameter1);
             OutputParameterCollection.Add(OutputParameter2);
@@ -325,23 +325,23 @@ namespace StokesUI.Calibration
                 + Current4FPhaseParameters[1] * CurrentGain
                 + Current4FPhaseParameters[2] * Math.Pow(CurrentGain, 2.0);
 
-            double Amplitide2F = Current2FAmplitudeParameters[0]
+            double Amplitude2F = Current2FAmplitudeParameters[0]
                 + Current2FAmplitudeParameters[1] * CurrentGain
                 + Current2FAmplitudeParameters[2] * Math.Pow(CurrentGain, 2.0);
 
-            double Amplitide4F = Current4FAmplitudeParameters[0]
+            double Amplitude4F = Current4FAmplitudeParameters[0]
                 + Current4FAmplitudeParameters[1] * CurrentGain
                 + Current4FAmplitudeParameters[2] * Math.Pow(CurrentGain, 2.0);
 
-            double AmplitideDC = CurrentDCAmplitudeParameters[0]
+            double AmplitudeDC = CurrentDCAmplitudeParameters[0]
                 + CurrentDCAmplitudeParameters[1] * CurrentGain
                 + CurrentDCAmplitudeParameters[2] * Math.Pow(CurrentGain, 2.0);
 
-            double Output2F = Amplitide2F * Power2FMean;
-            double Output4F = Amplitide4F * Power4FMean;
+            double Output2F = Amplitude2F * Power2FMean;
+            double Output4F = Amplitude4F * Power4FMean;
             // The DC correction is added as an offset, while the 2F and 4F corrections scale the
             // power.
-            double OutputDC = DCMean + AmplitideDC;
+            double OutputDC = DCMean + AmplitudeDC;
 
             // Asin returns NaN when |Output2F / OutputDC| exceeds 1. That case is reported as a
             // retardance of pi rather than leaving NaN in the table.
@@ -499,7 +499,7 @@ namespace StokesUI.Calibration
                 + Current4FPhaseParameters[1] * CurrentGain
                 + Current4FPhaseParameters[2] * Math.Pow(CurrentGain, 2.0);
 
-            double AmplitideDC = CurrentDCAmplitudeParameters[0]
+            double AmplitudeDC = CurrentDCAmplitudeParameters[0]
                 + CurrentDCAmplitudeParameters[1] * CurrentGain
                 + CurrentDCAmplitudeParameters[2] * Math.Pow(CurrentGain, 2.0);
 
@@ -515,13 +515,13 @@ namespace StokesUI.Calibration
 
             // CurrentData.Count serves as the x coordinate, so plots continue across runs until
             // Reset clears both the data and the plot.
-            Plot.WaveformAdd("DC", CurrentData.Count, NextVec.DC + AmplitideDC);
+            Plot.WaveformAdd("DC", CurrentData.Count, NextVec.DC + AmplitudeDC);
             Plot.WaveformAdd("Power2F", CurrentData.Count, NextVec.Power2F);
             Plot.WaveformAdd("Power4F", CurrentData.Count, NextVec.Power4F);
             Plot.WaveformAdd("Angle2F", CurrentData.Count, Angle2FMean);
             Plot.WaveformAdd("Angle4F", CurrentData.Count, Angle4FMean);
 
-            OutputParameterCollection["Power DC"] = NextVec.DC + AmplitideDC;
+            OutputParameterCollection["Power DC"] = NextVec.DC + AmplitudeDC;
             OutputParameterCollection["Power 2F"] = NextVec.Power2F;
             OutputParameterCollection["Power 4F"] = NextVec.Power4F;
 
@@ -631,7 +631,7 @@ namespace StokesUI.Calibration
                     {
                         HasHeaderRecord = false
                     };
-                    var csv = new CsvHelper.CsvReader(FileStream);
+                    var csv = new CsvHelper.CsvReader(FileStream, csvConfig);
                     List<FrequencyComponentVector> LoadedData = new List<FrequencyComponentVector>();
                     // The gain and parameter sets saved with the samples replace these; a file
                     // without them is evaluated with the ones the connection last received.
