@@ -1426,7 +1426,7 @@ namespace StokesUI.DataConnection
             return parsed;
         }
 
-        private bool TryParse(string Readline, ref int _g1, ref int _g2, ref int _g3, ref int _g4)
+        private bool TryParse(string Readline, ref int p0, ref int p1, ref int p2, ref int p3)
         {
             bool parsed = false;
 
@@ -1436,10 +1436,10 @@ namespace StokesUI.DataConnection
             string[] args = data.Split(',');
             if (args.Length == 4)
             {
-                parsed = int.TryParse(args[0], out _g1);
-                parsed = parsed && int.TryParse(args[1], out _g2);
-                parsed = parsed && int.TryParse(args[2], out _g3);
-                parsed = parsed && int.TryParse(args[3], out _g4);
+                parsed = int.TryParse(args[0], out p0);
+                parsed = parsed && int.TryParse(args[1], out p1);
+                parsed = parsed && int.TryParse(args[2], out p2);
+                parsed = parsed && int.TryParse(args[3], out p3);
             }
 
             return parsed;
@@ -1473,7 +1473,7 @@ namespace StokesUI.DataConnection
             return parsed;
         }
 
-        private bool TryParse(string Readline, ref int sp1, ref int sp2)
+        private bool TryParse(string Readline, ref int p0, ref int p1)
         {
             bool parsed = false;
 
@@ -1483,8 +1483,8 @@ namespace StokesUI.DataConnection
             string[] args = data.Split(',');
             if (args.Length == 2)
             {
-                parsed = int.TryParse(args[0], out sp1);
-                parsed = parsed && int.TryParse(args[1], out sp2);
+                parsed = int.TryParse(args[0], out p0);
+                parsed = parsed && int.TryParse(args[1], out p1);
             }
 
 
@@ -1492,7 +1492,7 @@ namespace StokesUI.DataConnection
             return parsed;
         }
 
-        private bool TryParse(string Readline, ref float sp1, ref float sp2, ref float sp3, ref float sp4)
+        private bool TryParse(string Readline, ref float p0, ref float p1, ref float p2, ref float p3)
         {
             bool parsed = false;
 
@@ -1502,10 +1502,10 @@ namespace StokesUI.DataConnection
             string[] args = data.Split(',');
             if (args.Length == 4)
             {
-                parsed = float.TryParse(args[0], out sp1);
-                parsed = parsed && float.TryParse(args[1], out sp2);
-                parsed = parsed && float.TryParse(args[2], out sp3);
-                parsed = parsed && float.TryParse(args[3], out sp4);
+                parsed = float.TryParse(args[0], out p0);
+                parsed = parsed && float.TryParse(args[1], out p1);
+                parsed = parsed && float.TryParse(args[2], out p2);
+                parsed = parsed && float.TryParse(args[3], out p3);
             }
 
 
@@ -1523,13 +1523,13 @@ namespace StokesUI.DataConnection
 
             return parsed;
         }
-        private bool TryParse(string Readline, ref float _gain)
+        private bool TryParse(string Readline, ref float Output)
         {
             bool parsed = false;
 
             string data = Readline.Substring(Readline.IndexOf("DATA(") + 5).Replace(")", string.Empty);
 
-            parsed = float.TryParse(data, out _gain);
+            parsed = float.TryParse(data, out Output);
 
             return parsed;
         }
@@ -1585,22 +1585,22 @@ namespace StokesUI.DataConnection
 
             string[] args = data.Split(',');
 
-            double ttempy = 0;
+            double ParsedValue = 0;
 
             if (args.Length == 3)
             {
-                // Each value is first parsed into ttempy and copied only on success, so a failed
-                // field leaves its ref argument unchanged. Fields before the failure are still
-                // overwritten.
-                parsed = double.TryParse(args[0], out ttempy);
+                // Each value is first parsed into ParsedValue and copied only on success, so a
+                // failed field leaves its ref argument unchanged. Fields before the failure are
+                // still overwritten.
+                parsed = double.TryParse(args[0], out ParsedValue);
                 if (parsed)
-                    p0 = ttempy;
-                parsed = parsed && double.TryParse(args[1], out ttempy);
+                    p0 = ParsedValue;
+                parsed = parsed && double.TryParse(args[1], out ParsedValue);
                 if (parsed)
-                    p1 = ttempy;
-                parsed = parsed && double.TryParse(args[2], out ttempy);
+                    p1 = ParsedValue;
+                parsed = parsed && double.TryParse(args[2], out ParsedValue);
                 if (parsed)
-                    p2 = ttempy;
+                    p2 = ParsedValue;
             }
             return parsed;
         }
@@ -1622,25 +1622,25 @@ namespace StokesUI.DataConnection
 
             string[] args = data.Split(',');
 
-            double ttempy = 0;
+            double ParsedValue = 0;
 
             if (args.Length == 4)
             {
 
                 // Same partial-update rule as the three-value overload: values already parsed are
                 // kept in the ref arguments even when the method returns false.
-                parsed = double.TryParse(args[0], out ttempy);
+                parsed = double.TryParse(args[0], out ParsedValue);
                 if (parsed)
-                    p0 = ttempy;
-                parsed = parsed && double.TryParse(args[1], out ttempy);
+                    p0 = ParsedValue;
+                parsed = parsed && double.TryParse(args[1], out ParsedValue);
                 if (parsed)
-                    p1 = ttempy;
-                parsed = parsed && double.TryParse(args[2], out ttempy);
+                    p1 = ParsedValue;
+                parsed = parsed && double.TryParse(args[2], out ParsedValue);
                 if (parsed)
-                    p2 = ttempy;
-                parsed = parsed && double.TryParse(args[3], out ttempy);
+                    p2 = ParsedValue;
+                parsed = parsed && double.TryParse(args[3], out ParsedValue);
                 if (parsed)
-                    p3 = ttempy;
+                    p3 = ParsedValue;
 
             }
             return parsed;
@@ -1665,27 +1665,27 @@ namespace StokesUI.DataConnection
 
             string[] args = data.Split(',');
 
-            double ttempy = 0;
+            double ParsedValue = 0;
 
             if (args.Length == 5)
             {
                 // Same partial-update rule: each argument is assigned only once it and all earlier
                 // fields have parsed.
-                parsed = double.TryParse(args[0], out ttempy);
+                parsed = double.TryParse(args[0], out ParsedValue);
                 if (parsed)
-                    p0 = ttempy;
-                parsed = parsed && double.TryParse(args[1], out ttempy);
+                    p0 = ParsedValue;
+                parsed = parsed && double.TryParse(args[1], out ParsedValue);
                 if (parsed)
-                    p1 = ttempy;
-                parsed = parsed && double.TryParse(args[2], out ttempy);
+                    p1 = ParsedValue;
+                parsed = parsed && double.TryParse(args[2], out ParsedValue);
                 if (parsed)
-                    p2 = ttempy;
-                parsed = parsed && double.TryParse(args[3], out ttempy);
+                    p2 = ParsedValue;
+                parsed = parsed && double.TryParse(args[3], out ParsedValue);
                 if (parsed)
-                    p3 = ttempy;
-                parsed = parsed && double.TryParse(args[4], out ttempy);
+                    p3 = ParsedValue;
+                parsed = parsed && double.TryParse(args[4], out ParsedValue);
                 if (parsed)
-                    p4 = ttempy;
+                    p4 = ParsedValue;
             }
             return parsed;
         }
@@ -1727,14 +1727,14 @@ namespace StokesUI.DataConnection
         /// Automatically Parses just the DATA.
         /// </summary>
         /// <param name="Readline"></param>
-        /// <param name="temp"></param>
+        /// <param name="Output"></param>
         /// <returns></returns>
-        private bool TryParse(string Readline, ref string temp)
+        private bool TryParse(string Readline, ref string Output)
         {
             bool parsed = true;
 
             string data = Readline.Substring(Readline.IndexOf("DATA(") + 5).Replace(")", string.Empty);
-            temp = data;
+            Output = data;
 
             return parsed;
         }
@@ -2168,7 +2168,7 @@ namespace StokesUI.DataConnection
         }
         public bool GetThetaOffset()
         {
-            return SendSCPICommand(String.Format(":CONF:ANGL?"));
+            return SendSCPICommand(":CONF:ANGL?");
         }
         public bool SetGetThetaOffset(double val)
         {
@@ -2189,7 +2189,7 @@ namespace StokesUI.DataConnection
 
         public bool GetAdjustmentNonlinear()
         {
-            return SendSCPICommand(String.Format(":CONF:DET:NON?"));
+            return SendSCPICommand(":CONF:DET:NON?");
         }
 
         public bool SetAdjustment2F(double Parameter0, double Parameter1, double Parameter2)
@@ -2199,7 +2199,7 @@ namespace StokesUI.DataConnection
 
         public bool GetAdjustment2F()
         {
-            return SendSCPICommand(String.Format(":CONF:DET:F2:ADJ?"));
+            return SendSCPICommand(":CONF:DET:F2:ADJ?");
         }
         public bool SetAdjustment4F(double Parameter0, double Parameter1, double Parameter2)
         {
@@ -2208,7 +2208,7 @@ namespace StokesUI.DataConnection
 
         public bool GetAdjustment4F()
         {
-            return SendSCPICommand(String.Format(":CONF:DET:F4:ADJ?"));
+            return SendSCPICommand(":CONF:DET:F4:ADJ?");
         }
         public bool SetGainAdjustment2F(double Parameter0, double Parameter1, double Parameter2)
         {
@@ -2217,7 +2217,7 @@ namespace StokesUI.DataConnection
 
         public bool GetGainAdjustment2F()
         {
-            return SendSCPICommand(String.Format(":CONF:DET:F2:AMP?"));
+            return SendSCPICommand(":CONF:DET:F2:AMP?");
         }
 
         public bool SetGainAdjustment4F(double Parameter0, double Parameter1, double Parameter2)
@@ -2227,7 +2227,7 @@ namespace StokesUI.DataConnection
 
         public bool GetGainAdjustment4F()
         {
-            return SendSCPICommand(String.Format(":CONF:DET:F4:AMP?"));
+            return SendSCPICommand(":CONF:DET:F4:AMP?");
         }
 
         public bool SetGainAdjustmentDC(double Parameter0, double Parameter1, double Parameter2)
@@ -2237,7 +2237,7 @@ namespace StokesUI.DataConnection
 
         public bool GetGainAdjustmentDC()
         {
-            return SendSCPICommand(String.Format(":CONF:DET:DC:AMP?"));
+            return SendSCPICommand(":CONF:DET:DC:AMP?");
         }
 
         public bool SetThetaRetarder(double val)
@@ -2246,7 +2246,7 @@ namespace StokesUI.DataConnection
         }
         public bool GetThetaRetarder()
         {
-            return SendSCPICommand(String.Format(":CONF:RET?"));
+            return SendSCPICommand(":CONF:RET?");
         }
         public bool SetGetThetaRetarder(double val)
         {
@@ -2264,7 +2264,7 @@ namespace StokesUI.DataConnection
         }
         public bool GetPolarizationLeakage()
         {
-            return SendSCPICommand(String.Format(":CONF:LEAK?"));
+            return SendSCPICommand(":CONF:LEAK?");
         }
         public bool SetGetPolarizationLeakage(double val)
         {
@@ -2281,7 +2281,7 @@ namespace StokesUI.DataConnection
         }
         public bool GetDCOffset()
         {
-            return SendSCPICommand(String.Format(":CONF:DCO?"));
+            return SendSCPICommand(":CONF:DCO?");
         }
         public bool SetGetDCOffset(double val)
         {
@@ -2301,11 +2301,11 @@ namespace StokesUI.DataConnection
         {
             if (val)
             {
-                return SendSCPICommand(String.Format(":CONF:HLR 1"));
+                return SendSCPICommand(":CONF:HLR 1");
             }
             else
             {
-                return SendSCPICommand(String.Format(":CONF:HLR 0"));
+                return SendSCPICommand(":CONF:HLR 0");
             }
         }
         /// <summary>
@@ -2314,7 +2314,7 @@ namespace StokesUI.DataConnection
         /// <returns></returns>
         public bool GetHiLowReport()
         {
-            return SendSCPICommand(String.Format(":CONFigure:HLReport?"));
+            return SendSCPICommand(":CONFigure:HLReport?");
         }
         public bool SetGetHiLowReport(bool val)
         {
@@ -2328,16 +2328,16 @@ namespace StokesUI.DataConnection
         {
             if (val)
             {
-                return SendSCPICommand(String.Format(":CONF:IPR 1"));
+                return SendSCPICommand(":CONF:IPR 1");
             }
             else
             {
-                return SendSCPICommand(String.Format(":CONF:IPR 0"));
+                return SendSCPICommand(":CONF:IPR 0");
             }
         }
         public bool GetIvPReport()
         {
-            return SendSCPICommand(String.Format(":CONF:IPR?"));
+            return SendSCPICommand(":CONF:IPR?");
         }
         public bool SetGetIvPReport(bool val)
         {
@@ -2354,7 +2354,7 @@ namespace StokesUI.DataConnection
 
         public bool GetDetectorOffset()
         {
-            return SendSCPICommand(String.Format(":CONF:DET:OFFS?"));
+            return SendSCPICommand(":CONF:DET:OFFS?");
         }
 
         public bool SetGetDetectorOffset(double val)
@@ -2372,7 +2372,7 @@ namespace StokesUI.DataConnection
 
         public bool GetDetectorGains()
         {
-            return SendSCPICommand(String.Format(":CONF:DET:GAIN?"));
+            return SendSCPICommand(":CONF:DET:GAIN?");
         }
         public bool SetGetDetectorGain(float Gain)
         {
