@@ -21,8 +21,6 @@ namespace StokesUI.Interface
         static string[] ColorValues = new string[] { "#FFFF0000", "#FF00FF00", "#FF0000FF", "#FF70AA00", "#FFFF00FF", "#FF00FFFF", "#FF000000", "#FF800000", "#FF008000", "#FF000080", "#FF808000", "#FF800080", "#FF008080", "#FF808080", "#FFC00000", "#FF00C000", "#FF0000C0", "#FFC0C000", "#FFC000C0", "#FF00C0C0", "#FFC0C0C0", "#FF400000", "#FF004000", "#FF000040", "#FF404000", "#FF400040", "#FF004040", "#FF404040", "#FF200000", "#FF002000", "#FF000020", "#FF202000", "#FF200020", "#FF002020", "#FF202020", "#FF600000", "#FF006000", "#FF000060", "#FF606000", "#FF600060", "#FF006060", "#FF606060", "#FFA00000", "#FF00A000", "#FF0000A0", "#FFA0A000", "#FFA000A0", "#FF00A0A0", "#FFA0A0A0", "#FFE00000", "#FF00E000", "#FF0000E0", "#FFE0E000", "#FFE000E0", "#FF00E0E0", "#FFE0E0E0" };
         int ColorIndex = 0;
 
-        Dictionary<string, string> LineTitles = new Dictionary<string, string>();
-
         string[] YAxisKeys;
         string[] XAxisKeys;
 
@@ -80,18 +78,18 @@ namespace StokesUI.Interface
             XAxes = new LinearAxis[NumberOfColumns];
             // Columns run left to right: with 2 columns, column 0 spans 0..0.5 and column 1 spans
             // 0.5..1 of the plot width.
-            for (int Row = 0; Row < NumberOfColumns; Row++)
+            for (int Column = 0; Column < NumberOfColumns; Column++)
             {
-                XAxisKeys[Row] = "X" + Row.ToString();
+                XAxisKeys[Column] = "X" + Column.ToString();
                 double StartPosition = 0;
                 double EndPosition = 1;
                 if (DivideColumns == true)
                 {
-                    StartPosition = ((double)(Row) / ((double)NumberOfColumns));
-                    EndPosition = ((double)(Row+1) / ((double)NumberOfColumns));
+                    StartPosition = ((double)(Column) / ((double)NumberOfColumns));
+                    EndPosition = ((double)(Column+1) / ((double)NumberOfColumns));
                 }
-                XAxes[Row] = CreateXAxis(XAxisKeys[Row], StartPosition, EndPosition);
-                Axes.Add(XAxes[Row]);
+                XAxes[Column] = CreateXAxis(XAxisKeys[Column], StartPosition, EndPosition);
+                Axes.Add(XAxes[Column]);
             }
             // No series exist yet, so this only queues or performs the first redraw.
             Clear();

@@ -229,15 +229,15 @@ namespace StokesUI.Interface
 
         private void UpdateValue()
         {
-            double tmp = 0;
+            double ParsedValue = 0;
             // Text that does not parse, such as empty text or letters, leaves Value unchanged and
             // the typed text in place. Because the shown text is what gets parsed, 12.34 shown as
             // "12.3" is stored as 12.3 once it is parsed.
-            bool Success = double.TryParse(Text, out tmp);
+            bool Success = double.TryParse(Text, out ParsedValue);
 
             if (Success)
             {
-                Value = tmp;
+                Value = ParsedValue;
             }
         }
         #endregion

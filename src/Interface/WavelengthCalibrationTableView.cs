@@ -75,13 +75,13 @@ namespace StokesUI.Interface
     {
       get
       {
-        int Temp = 0;
+        int Kept = 0;
         for (int i = 0; i < this.Count; i++)
         {
           if (this[i].Keep)
-            Temp++;
+            Kept++;
         }
-        return Temp;
+        return Kept;
       }
     }
 
