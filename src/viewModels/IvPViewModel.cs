@@ -375,7 +375,7 @@ namespace StokesUI.viewModels
             }
         }
         /// <summary>
-        /// Add new datapoints to the chart frmo the specified values. 
+        /// Add new datapoints to the chart from the specified values. 
         /// </summary>
         /// <param name="b1">A</param>
         /// <param name="b2">B</param>
@@ -387,10 +387,10 @@ namespace StokesUI.viewModels
             for(int i = 0; i < 100; i++)
             {
                 // 100 samples cover 0 up to but not including 2π; for i = 50, x = π.
-                double x = 2.0 * Math.PI * (float)i / 100.0;
+                double x = 2.0 * Math.PI * i / 100.0;
                 // Model is b1·sin(b2·x + b3) + b4, that is amplitude, frequency, phase offset and
                 // offset.
-                double y = (double)(b1 * Math.Sin((double)b2 * x + (double)b3) + (double)b4);
+                double y = b1 * Math.Sin(b2 * x + b3) + b4;
                 SeriesSinModel.Points.Add(new DataPoint(x, y));
             }
             UpdatePlot();

@@ -191,7 +191,7 @@ namespace StokesUI.viewModels
       /// </summary>
       public int PlotCount
       {
-         get { return ((DataPointSeries)SeriesQ).Points.Count; }
+         get { return SeriesQ.Points.Count; }
       }
 
       private int _SampleCount = 0;
@@ -448,19 +448,19 @@ namespace StokesUI.viewModels
          var stokesList = new List<StokesDataCSV>();
 
          double I, Q, U, V;
-         for (var i = 0; i < ((DataPointSeries)SeriesI).Points.Count; i++)
+         for (var i = 0; i < SeriesI.Points.Count; i++)
          {
-            I = ((DataPointSeries)SeriesI).Points[i].Y;
-            Q = ((DataPointSeries)SeriesQ).Points[i].Y;
-            U = ((DataPointSeries)SeriesU).Points[i].Y;
-            V = ((DataPointSeries)SeriesV).Points[i].Y;
+            I = SeriesI.Points[i].Y;
+            Q = SeriesQ.Points[i].Y;
+            U = SeriesU.Points[i].Y;
+            V = SeriesV.Points[i].Y;
             stokesList.Add(new StokesDataCSV()
             {
-               Index = (int)((DataPointSeries)SeriesI).Points[i].X,
+               Index = (int)SeriesI.Points[i].X,
                I = I, Q = Q, U = U, V = V,
-               QNormalized = ((DataPointSeries)SeriesQNorm).Points[i].Y,
-               UNormalized = ((DataPointSeries)SeriesUNorm).Points[i].Y,
-               VNormalized = ((DataPointSeries)SeriesVNorm).Points[i].Y,
+               QNormalized = SeriesQNorm.Points[i].Y,
+               UNormalized = SeriesUNorm.Points[i].Y,
+               VNormalized = SeriesVNorm.Points[i].Y,
                DoP = Math.Pow((Math.Pow(Q, 2) + Math.Pow(U, 2) + Math.Pow(V, 2)), 0.5) / I,
                DoLP = Math.Pow((Math.Pow(Q, 2) + Math.Pow(U, 2)), 0.5) / I,
                DoCP = Math.Abs(V) / I,
@@ -499,14 +499,14 @@ namespace StokesUI.viewModels
       internal void ClearAll()
       {
          StokesVectorList.Clear();
-         ((DataPointSeries)SeriesI).Points.Clear();
-         ((DataPointSeries)SeriesQ).Points.Clear();
-         ((DataPointSeries)SeriesU).Points.Clear();
-         ((DataPointSeries)SeriesV).Points.Clear();
-         ((DataPointSeries)SeriesQNorm).Points.Clear();
-         ((DataPointSeries)SeriesUNorm).Points.Clear();
-         ((DataPointSeries)SeriesVNorm).Points.Clear();
-         ((DataPointSeries)SeriesEllipse).Points.Clear();
+         SeriesI.Points.Clear();
+         SeriesQ.Points.Clear();
+         SeriesU.Points.Clear();
+         SeriesV.Points.Clear();
+         SeriesQNorm.Points.Clear();
+         SeriesUNorm.Points.Clear();
+         SeriesVNorm.Points.Clear();
+         SeriesEllipse.Points.Clear();
 
          CurrentI = 0;
          CurrentQ = 0;
@@ -595,7 +595,7 @@ namespace StokesUI.viewModels
             s.I = s.I / s.I;
          }
 
-         ((DataPointSeries)SeriesEllipse).Points.Clear();
+         SeriesEllipse.Points.Clear();
          EllipseModel.Annotations.Clear();
 
          
@@ -618,7 +618,7 @@ namespace StokesUI.viewModels
          {
             P = new DataPoint((a * Math.Cos(i * 2 * Math.PI / n) * Math.Cos(t) - b * Math.Sin(i * 2 * Math.PI / n) * Math.Sin(t)),
                               (a * Math.Cos(i * 2 * Math.PI / n) * Math.Sin(t) + b * Math.Sin(i * 2 * Math.PI / n) * Math.Cos(t)));
-            ((DataPointSeries)SeriesEllipse).Points.Add(P);
+            SeriesEllipse.Points.Add(P);
 
             // Indices 25 and 75 are the quarter and three-quarter points of the trace. Each arrow
             // runs from the previous point (P2) to the current one, or the reverse, so it lies
@@ -659,45 +659,45 @@ namespace StokesUI.viewModels
          {
             StokesVectorList.RemoveAt(0);
          }
-         if (((DataPointSeries)SeriesI).Points.Count > MaxPoints)
+         if (SeriesI.Points.Count > MaxPoints)
          {
-            ((DataPointSeries)SeriesI).Points.RemoveAt(0);
+            SeriesI.Points.RemoveAt(0);
          }
-         if (((DataPointSeries)SeriesQ).Points.Count > MaxPoints)
+         if (SeriesQ.Points.Count > MaxPoints)
          {
-            ((DataPointSeries)SeriesQ).Points.RemoveAt(0);
+            SeriesQ.Points.RemoveAt(0);
          }
-         if (((DataPointSeries)SeriesU).Points.Count > MaxPoints)
+         if (SeriesU.Points.Count > MaxPoints)
          {
-            ((DataPointSeries)SeriesU).Points.RemoveAt(0);
+            SeriesU.Points.RemoveAt(0);
          }
-         if (((DataPointSeries)SeriesV).Points.Count > MaxPoints)
+         if (SeriesV.Points.Count > MaxPoints)
          {
-            ((DataPointSeries)SeriesV).Points.RemoveAt(0);
+            SeriesV.Points.RemoveAt(0);
          }
-         if (((DataPointSeries)SeriesQNorm).Points.Count > MaxPoints)
+         if (SeriesQNorm.Points.Count > MaxPoints)
          {
-            ((DataPointSeries)SeriesQNorm).Points.RemoveAt(0);
+            SeriesQNorm.Points.RemoveAt(0);
          }
-         if (((DataPointSeries)SeriesUNorm).Points.Count > MaxPoints)
+         if (SeriesUNorm.Points.Count > MaxPoints)
          {
-            ((DataPointSeries)SeriesUNorm).Points.RemoveAt(0);
+            SeriesUNorm.Points.RemoveAt(0);
          }
-         if (((DataPointSeries)SeriesVNorm).Points.Count > MaxPoints)
+         if (SeriesVNorm.Points.Count > MaxPoints)
          {
-            ((DataPointSeries)SeriesVNorm).Points.RemoveAt(0);
+            SeriesVNorm.Points.RemoveAt(0);
          }
 
          // Every series gets a point at the same X (Index). PullRecords depends on this to read
          // the series side by side by position.
          StokesVectorList.Add(s);
-         ((DataPointSeries)SeriesI).Points.Add(new DataPoint(Index, s.I));
-         ((DataPointSeries)SeriesQ).Points.Add(new DataPoint(Index, s.Q));
-         ((DataPointSeries)SeriesU).Points.Add(new DataPoint(Index, s.U));
-         ((DataPointSeries)SeriesV).Points.Add(new DataPoint(Index, s.V));
-         ((DataPointSeries)SeriesQNorm).Points.Add(new DataPoint(Index, s.Q / s.I));
-         ((DataPointSeries)SeriesUNorm).Points.Add(new DataPoint(Index, s.U / s.I));
-         ((DataPointSeries)SeriesVNorm).Points.Add(new DataPoint(Index, s.V / s.I));
+         SeriesI.Points.Add(new DataPoint(Index, s.I));
+         SeriesQ.Points.Add(new DataPoint(Index, s.Q));
+         SeriesU.Points.Add(new DataPoint(Index, s.U));
+         SeriesV.Points.Add(new DataPoint(Index, s.V));
+         SeriesQNorm.Points.Add(new DataPoint(Index, s.Q / s.I));
+         SeriesUNorm.Points.Add(new DataPoint(Index, s.U / s.I));
+         SeriesVNorm.Points.Add(new DataPoint(Index, s.V / s.I));
          // Index moves from 0 to 1 here on the first sample, and that is when HasData is raised.
          Index++;
          SampleCount++;
