@@ -2384,31 +2384,24 @@ namespace StokesUI.DataConnection
 
         public bool SetHallMode(HallMode NewMode)
         {
-            bool Success;
+            // Known modes return the result of the send.
             switch (NewMode)
             {
                 case HallMode.H0_pos:
                     // The wire codes are 0 = H0+, 1 = H1+, 2 = H0-, 3 = H1-. This order differs
                     // from the enum's case order.
-                    Success = SetHallMode(0);
-                    break;
+                    return SetHallMode(0);
                 case HallMode.H1_pos:
-                    Success = SetHallMode(1);
-                    break;
+                    return SetHallMode(1);
                 case HallMode.H0_neg:
-                    Success = SetHallMode(2);
-                    break;
+                    return SetHallMode(2);
                 case HallMode.H1_neg:
-                    Success = SetHallMode(3);
-                    break;
+                    return SetHallMode(3);
                 // Unassigned is not sent, so SetGetHallMode never queries in that case.
                 case HallMode.Unassigned:
                 default:
                     return false;
             }
-
-            // Known modes return the result of the send.
-            return Success;
         }
         public bool SetHallMode(int mod)
         {
